@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LanveRix.RPC;
+using LanveRix.Data;
+
+namespace LanveRix.Messages.Data
+{
+    [RPCID(107)]
+    public class RPCActivityData : RPCMessage
+    {
+        public readonly IDictionary<CrewActivity, Colour> Colours;
+        
+        public RPCActivityData()
+        {
+            this.Colours = new Dictionary<CrewActivity, Colour>();
+        }
+        
+        public RPCActivityData(IDictionary<CrewActivity, Colour> colours)
+        {
+            this.Colours = colours;
+        }
+        
+        public override void WriteData(RPCWriter w)
+        {
+            w.Write(this.Colours.Count);
+            foreach (var pair in this.Colours)
+            {
+                w.Write((byte)pair.Key);
+                pair.Value.WriteData(w);
+            }
+        }
+
+        public override void ReadData(RPCReader r)
+        {
+            for (int i = r.ReadInt32(), _ = 0; _ < i; _++)
+            {
+                var k = (CrewActivity)r.ReadByte();
+                var v = new Colour();
+                v.ReadData(r);
+                this.Colours[k] = v;
+            }
+        }
+    }
+}
