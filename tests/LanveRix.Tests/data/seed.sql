@@ -1,0 +1,23 @@
+-- Test rows: one active driver (the only one the licence loads), a second one that is not
+-- loaded, two Monas events with objects, persons, a free state with a time, notes, and a zone.
+INSERT INTO davp.dbo.[NavigatorDrivers] ([Name], [Password], [State], [Active], [Object]) VALUES ('driver1', 'secret', 1, 1, '012-3-45-0')
+INSERT INTO davp.dbo.[NavigatorDrivers] ([Name], [Password], [State], [Active]) VALUES ('driver2', 'other', 1, 1)
+INSERT INTO davp.dbo.[cities] ([name]) VALUES ('Riga')
+INSERT INTO davp.dbo.[objects] ([receivernr], [linenr], [objectid], [groupid], [name], [address], [city], [latitude], [longitude], [notes]) VALUES ('12', '3', 255, 1, 'Bank', 'Main 1', 1, 56.95, 24.10, 'Back door')
+INSERT INTO davp.dbo.[objects] ([receivernr], [linenr], [objectid], [groupid], [name], [address], [city], [latitude], [longitude], [notes]) VALUES ('12', '4', 16, 2, 'Shop', 'Side 2', 1, 56.96, 24.20, '')
+INSERT INTO davp.dbo.[events] ([objectdbid], [eventname]) VALUES (1, 'Burglary')
+INSERT INTO davp.dbo.[events] ([objectdbid], [eventname]) VALUES (2, 'Fire')
+INSERT INTO davp.dbo.[corresppersons] ([objectid], [name]) VALUES (1, 'Anna')
+INSERT INTO davp.dbo.[corresppersons] ([objectid], [name]) VALUES (1, 'Peter')
+INSERT INTO davp.dbo.[NavigatorStates] ([id], [Name], [Priority], [Text], [Time]) VALUES (6, 'Lunch', 2, 'Lunch break', 2)
+INSERT INTO davp.dbo.[NavigatorNotes] ([text], [position]) VALUES ('On my way', 1)
+INSERT INTO davp.dbo.[NavigatorNotes] ([text], [position]) VALUES ('Need help', 2)
+INSERT INTO davp.dbo.[NavigatorZones] ([name]) VALUES ('Depot')
+INSERT INTO davp.dbo.[NavigatorZonePoints] ([zoneid], [latitude], [longitude], [position]) VALUES (1, 57.00, 25.00, 1)
+INSERT INTO davp.dbo.[NavigatorZonePoints] ([zoneid], [latitude], [longitude], [position]) VALUES (1, 57.02, 25.00, 2)
+INSERT INTO davp.dbo.[NavigatorZonePoints] ([zoneid], [latitude], [longitude], [position]) VALUES (1, 57.02, 25.02, 3)
+INSERT INTO davp.dbo.[NavigatorZonePoints] ([zoneid], [latitude], [longitude], [position]) VALUES (1, 57.00, 25.02, 4)
+INSERT INTO davp.dbo.[NavigatorZoneRelations] ([driverid], [zoneid]) VALUES (1, 1)
+INSERT INTO davp.dbo.[variables] ([title], [text], [val1], [val2]) VALUES ('drivertimeouts', '', '1', '2')
+INSERT INTO davp.dbo.[variables] ([title], [text], [val1], [val2], [val3]) VALUES ('detectDriverMotion', 'Yes', '100', 'Yes', '50')
+GO
