@@ -42,7 +42,9 @@ namespace LanveRix.RPC
                 }
                 catch (SocketException)
                 {
-                    return;
+                    // A client that left before it was accepted fails only this accept; a closed
+                    // socket ends the loop with ObjectDisposedException on the next one.
+                    continue;
                 }
                 catch (ObjectDisposedException)
                 {
