@@ -27,14 +27,6 @@ namespace LanveRix.Tests
             host.ResetDriver();
         }
 
-        RpcClient LoggedIn(string session)
-        {
-            RpcClient device = new RpcClient(HostFixture.DevicePort);
-            device.Send(new RPCLogin("driver1;secret", session));
-            device.Expect<RPCLogedOn>();
-            return device;
-        }
-
         [Fact]
         public void LoginSendsTheDeviceItsWorldAndSetsGsm()
         {
@@ -65,13 +57,13 @@ namespace LanveRix.Tests
                 stranger.Send(new RPCLogin("driver1;wrong", "wrong-1"));
                 Assert.True(stranger.Quiet<RPCLogedOn>());
             }
-            using (RpcClient device = LoggedIn("empty-1"))
+            using (RpcClient device = host.Device("empty-1"))
             {
-                Assert.True(Until(() => true.Equals(host.Scalar("SELECT [GSM] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
+                Assert.True(HostFixture.Until(() => true.Equals(host.Scalar("SELECT [GSM] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
                 device.Send(new RPCLogin("driver1;", "empty-1"));
                 Assert.True(device.Quiet<RPCLogedOn>());
                 device.Send(new RPCLogin("", "empty-1"));
-                Assert.True(Until(() => false.Equals(host.Scalar("SELECT [GSM] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
+                Assert.True(HostFixture.Until(() => false.Equals(host.Scalar("SELECT [GSM] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
             }
         }
 
@@ -79,29 +71,16 @@ namespace LanveRix.Tests
         RpcClient Assigned(RpcClient device, int userID)
         {
             RpcClient dispatcher = host.Dispatcher(userID);
-            dispatcher.Send(new AssignEvent { DriverId = 1, MonasEventId = 1 });
-            Assert.Equal(AssignmentResult.OK, dispatcher.Expect<AssignEvent>().Result);
+            Assert.Equal(AssignmentResult.OK, HostFixture.Assign(dispatcher, 1));
             device.Expect<RPCEntity>(e => e.HasEntity);
             return dispatcher;
-        }
-
-        static bool Until(Func<bool> condition, int milliseconds = 10000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (!condition())
-            {
-                if (DateTime.Now > end)
-                    return false;
-                Thread.Sleep(100);
-            }
-            return true;
         }
 
         [Fact]
         public void GpsFixesAreArchivedFlaggedAndReported()
         {
             using (RpcClient dispatcher = host.Dispatcher(8))
-            using (RpcClient device = LoggedIn("gps-1"))
+            using (RpcClient device = host.Device("gps-1"))
             {
                 long before = Convert.ToInt64(host.Scalar("SELECT COUNT(*) FROM davp_archive.dbo.[NavigatorDriverGPS]"));
                 device.Send(new RPCGPS(new Location(56.9512, 24.1) { Quality = SignalQuality.GSM_GPS, Speed = 30f, Heading = 90f, Altitude = 12f }));
@@ -109,12 +88,12 @@ namespace LanveRix.Tests
                 DriverGPSChanged changed = dispatcher.Expect<DriverGPSChanged>();
                 Assert.Equal(1, changed.DriverID);
                 Assert.Equal(56.9512, changed.Location.Latitude);
-                Assert.True(Until(() => Convert.ToInt64(host.Scalar("SELECT COUNT(*) FROM davp_archive.dbo.[NavigatorDriverGPS]")) == before + 2));
+                Assert.True(HostFixture.Until(() => Convert.ToInt64(host.Scalar("SELECT COUNT(*) FROM davp_archive.dbo.[NavigatorDriverGPS]")) == before + 2));
                 Assert.Equal(30f, host.Scalar("SELECT [Speed] FROM davp_archive.dbo.[NavigatorDriverGPS] WHERE [Latitude] = 56.9512"));
                 Assert.Equal(true, host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"));
 
                 device.Send(new RPCGPS(new Location(56.952, 24.1) { Quality = SignalQuality.GSM }));
-                Assert.True(Until(() => false.Equals(host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
+                Assert.True(HostFixture.Until(() => false.Equals(host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
             }
         }
 
@@ -122,9 +101,8 @@ namespace LanveRix.Tests
         public void IdleIsAppliedAndAFreeStateIsRequested()
         {
             using (RpcClient dispatcher = host.Dispatcher(9))
-            using (RpcClient device = LoggedIn("state-1"))
+            using (RpcClient device = host.Device("state-1"))
             {
-                device.Expect<RPCEventNotes>();
                 device.Send(new RPCState(new State(0, "Idle", TimeSpan.Zero, new Colour())));
                 Assert.Equal(0, device.Expect<RPCState>().State.ID);
 
@@ -139,7 +117,7 @@ namespace LanveRix.Tests
         [Fact]
         public void WorkflowStepsMoveTheStateAndAskTheOwnerToFinish()
         {
-            using (RpcClient device = LoggedIn("work-1"))
+            using (RpcClient device = host.Device("work-1"))
             using (RpcClient dispatcher = Assigned(device, 10))
             {
                 host.MonasClear();
@@ -175,7 +153,7 @@ namespace LanveRix.Tests
             }
             try
             {
-                using (RpcClient device = LoggedIn("image-1"))
+                using (RpcClient device = host.Device("image-1"))
                 using (RpcClient dispatcher = Assigned(device, 11))
                 {
                     RPCEntityImages images = device.Expect<RPCEntityImages>(i => i.Count > 0);
@@ -208,11 +186,11 @@ namespace LanveRix.Tests
         [Fact]
         public void ALostConnectionLogsTheDriverOff()
         {
-            RpcClient device = LoggedIn("lost-1");
+            RpcClient device = host.Device("lost-1");
             device.Send(new RPCGPS(new Location(56.95, 24.1) { Quality = SignalQuality.GSM_GPS }));
-            Assert.True(Until(() => true.Equals(host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
+            Assert.True(HostFixture.Until(() => true.Equals(host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
             device.Dispose();
-            Assert.True(Until(() => false.Equals(host.Scalar("SELECT [GSM] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))
+            Assert.True(HostFixture.Until(() => false.Equals(host.Scalar("SELECT [GSM] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))
                 && false.Equals(host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));
         }
     }

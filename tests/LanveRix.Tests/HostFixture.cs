@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using LanveRix.External.MonasNet.Messages;
+using LanveRix.Messages;
+using LanveRix.Messages.Data;
 using LanveRix.RPC.PowerMessages;
 using Xunit;
 using Xunit.Sdk;
@@ -140,6 +142,40 @@ namespace LanveRix.Tests
             dispatcher.Send(new RPCUserID { UserID = userID });
             dispatcher.Expect<Feature_MaxDrivers>();
             return dispatcher;
+        }
+
+        /// <summary>A device logged in as driver 1.</summary>
+        public RpcClient Device(string session)
+        {
+            RpcClient device = new RpcClient(DevicePort);
+            device.Send(new RPCLogin("driver1;secret", session));
+            device.Expect<RPCLogedOn>();
+            device.Expect<RPCEventNotes>();
+            return device;
+        }
+
+        /// <summary>The dispatcher gives driver 1 a Monas event and gets the result.</summary>
+        public static AssignmentResult Assign(RpcClient dispatcher, int monasEventId)
+        {
+            dispatcher.Send(new AssignEvent { DriverId = 1, MonasEventId = monasEventId });
+            return dispatcher.Expect<AssignEvent>(a => a.MonasEventId == monasEventId).Result;
+        }
+
+        public int DriverState()
+        {
+            return Convert.ToInt32(Scalar("SELECT [State] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"));
+        }
+
+        public static bool Until(Func<bool> condition, int milliseconds = 10000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
         }
 
         /// <summary>
