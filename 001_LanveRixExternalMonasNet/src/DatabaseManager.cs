@@ -175,6 +175,7 @@ namespace LanveRix.External.MonasNet
         {
             if (!FConnected) return;
 
+            lock (FCS)
             try
             {
                 Dictionary<int, Driver> LLoadedDrivers = new Dictionary<int, Driver>();
@@ -323,6 +324,7 @@ namespace LanveRix.External.MonasNet
         {
             if (!FConnected) return;
 
+            lock (FCS)
             try
             {
                 Dictionary<int, DriverState> LLoadedDriverStates = new Dictionary<int, DriverState>();
@@ -553,6 +555,7 @@ namespace LanveRix.External.MonasNet
         }
         public void LogOffAllDrivers()
         {
+            lock (FCS)
             try
             {
                 using (SqlCommand LQuery = new SqlCommand(Globals.Query_LogOffAllDrivers, FMSConnection))
@@ -1070,6 +1073,7 @@ namespace LanveRix.External.MonasNet
         public void GetDriverReturnedToZoneSettings(out Int32 ATimeout)
         {
             ATimeout = 0;
+            lock (FCS)
             try
             {
                 using (SqlCommand LQuery = new SqlCommand(Globals.Query_GetDriverReturnedToZoneEvent, FMSConnection))
@@ -1089,6 +1093,7 @@ namespace LanveRix.External.MonasNet
         public void GetDriverDidNotReturnToZoneSettings(out Int32 ATimeout)
         {
             ATimeout = 0;
+            lock (FCS)
             try
             {
                 using (SqlCommand LQuery = new SqlCommand(Globals.Query_GetDriverDidNotReturnToZoneEvent, FMSConnection))
@@ -1113,6 +1118,7 @@ namespace LanveRix.External.MonasNet
         {
             ADistance = 0;
             AEnabled = false;
+            lock (FCS)
             try
             {
                 using (SqlCommand LQuery = new SqlCommand(Globals.Query_GetDriverMotionStartSettings, FMSConnection))
@@ -1134,6 +1140,7 @@ namespace LanveRix.External.MonasNet
         {
             ADistance = 0;
             AEnabled = false;
+            lock (FCS)
             try
             {
                 using (SqlCommand LQuery = new SqlCommand(Globals.Query_GetDriverMotionEndSettings, FMSConnection))
@@ -1161,6 +1168,7 @@ namespace LanveRix.External.MonasNet
         {
             if (!FConnected) return;
 
+            lock (FCS)
             try
             {
                 Dictionary<Int32, EventNote> LLoadedNotes = new Dictionary<Int32, EventNote>();

@@ -28,7 +28,7 @@ namespace LanveRix.Tests
         static readonly string Dir = Path.GetDirectoryName(typeof(HostFixture).Assembly.Location);
         readonly string data = Path.Combine(Path.GetTempPath(), "lanverix-tests-" + Guid.NewGuid().ToString("N"));
         readonly Process sql;
-        readonly Process monas;
+        Process monas;
         readonly ConsoleLine console = new ConsoleLine();
         readonly Thread host;
         public readonly BlockingCollection<string> MonasLines = new BlockingCollection<string>();
@@ -93,6 +93,14 @@ namespace LanveRix.Tests
             {
                 return false;
             }
+        }
+
+        /// <summary>Stops the Monas stand-in and starts it again.</summary>
+        public void RestartMonas()
+        {
+            monas.Kill();
+            monas.WaitForExit();
+            monas = Stub("MonasStub.exe", "", MonasLines);
         }
 
         /// <summary>Types a line into the Monas stand-in.</summary>
