@@ -45,6 +45,7 @@ namespace LanveRix.External.MonasNet
                 lock (FCS)
                 {
                     FActive = value;
+                    FSenderCondition.Set();
                 }
             }
         }

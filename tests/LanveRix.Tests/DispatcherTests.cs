@@ -68,6 +68,7 @@ namespace LanveRix.Tests
                 Assert.Equal("12 - 3 - FF - 1", entity.ObjectID);
                 Assert.Equal("Riga", entity.City);
                 Assert.Equal(1, entity.EventDbId);
+                Assert.Equal(TimeSpan.FromMinutes(2), entity.Times[CrewActivity.MovingToObject]);
                 Assert.Equal(new[] { "Anna", "Peter" }, device.Expect<RPCPerson>().Persons.Select(p => p.Name).ToArray());
                 Assert.Equal(2, host.DriverState());
                 Assert.Equal("1;9;21;0;0;0;1;" + Driver1 + ";1.", host.MonasExpect("1;9;"));

@@ -8,6 +8,7 @@ INSERT INTO davp.dbo.[objects] ([receivernr], [linenr], [objectid], [groupid], [
 INSERT INTO davp.dbo.[events] ([objectdbid], [eventname]) VALUES (1, 'Burglary')
 INSERT INTO davp.dbo.[events] ([objectdbid], [eventname]) VALUES (2, 'Fire')
 INSERT INTO davp.dbo.[corresppersons] ([objectid], [name]) VALUES (1, 'Anna')
+INSERT INTO davp.dbo.[driverReactionTimes] ([objectDbId], [reactionTime], [isDefault]) VALUES (1, 2, 'Yes')
 INSERT INTO davp.dbo.[corresppersons] ([objectid], [name]) VALUES (1, 'Peter')
 INSERT INTO davp.dbo.[NavigatorStates] ([id], [Name], [Priority], [Text], [Time]) VALUES (6, 'Lunch', 2, 'Lunch break', 2)
 INSERT INTO davp.dbo.[NavigatorNotes] ([text], [position]) VALUES ('On my way', 1)
