@@ -107,6 +107,9 @@ namespace LanveRix.Tests
                 Fix(device, 56.90, 24.10);
                 dispatcher.Expect<DriverGPSChanged>(g => g.Location.Latitude == 56.90);
                 Assert.Equal(AssignmentResult.OK, HostFixture.Assign(dispatcher, 1));
+                // The state after the new event comes once the zone watcher has taken the start.
+                device.Expect<RPCEntity>(e => e.HasEntity);
+                device.Expect<RPCState>();
                 device.Send(new RPCCrewActivity(CrewActivity.Started));
                 device.Expect<RPCCrewActivity>(a => a.Activity == CrewActivity.Started);
                 host.MonasClear();
