@@ -39,7 +39,7 @@ namespace Stubs.SqlServer
     public class Database : IDisposable
     {
         const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-        static readonly string[] StatementWords = { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "CREATE", "EXEC", "EXECUTE", "USE", "DROP" };
+        static readonly string[] StatementWords = { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "CREATE", "USE" };
 
         readonly SqliteConnection connection;
         bool inTransaction;
@@ -164,7 +164,9 @@ namespace Stubs.SqlServer
                     StatementResult result = new StatementResult();
                     if (reader.FieldCount == 0)
                     {
-                        result.RowsAffected = reader.RecordsAffected;
+                        reader.Close();
+                        using (SqliteCommand changes = new SqliteCommand("SELECT changes()", connection))
+                            result.RowsAffected = Convert.ToInt32(changes.ExecuteScalar());
                         return result;
                     }
                     result.IsQuery = true;

@@ -58,6 +58,7 @@ namespace Stubs.SqlServer
                             Bulk(payload, reply);
                             break;
                         case TdsStream.Attention:
+                            // SqlBulkCopy cancels what may still be pending once its rows are in.
                             reply.DoneToken(TokenWriter.Done, TokenWriter.DoneAttention, 0);
                             break;
                         default:
@@ -175,7 +176,7 @@ namespace Stubs.SqlServer
                 }
                 else
                 {
-                    reply.DoneToken(doneToken, (ushort)(more | TokenWriter.DoneCount), result.RowsAffected);
+                    reply.DoneToken(doneToken, (ushort)(more | TokenWriter.DoneCount), result.RowsAffected, false);
                 }
             }
         }
@@ -190,10 +191,7 @@ namespace Stubs.SqlServer
         void Rpc(byte[] payload, TokenWriter reply)
         {
             BinaryReader r = new BinaryReader(new MemoryStream(payload, HeadersLength(payload), payload.Length - HeadersLength(payload)));
-            ushort nameLength = r.ReadUInt16();
-            string procedure = nameLength == 0xFFFF
-                ? (r.ReadUInt16() == SpExecuteSql ? "sp_executesql" : "")
-                : Encoding.Unicode.GetString(r.ReadBytes(nameLength * 2));
+            bool executeSql = r.ReadUInt16() == 0xFFFF && r.ReadUInt16() == SpExecuteSql;
             r.ReadUInt16();
 
             List<KeyValuePair<string, object>> values = new List<KeyValuePair<string, object>>();
@@ -206,8 +204,8 @@ namespace Stubs.SqlServer
                     TdsType type = ValueReader.ReadType(r);
                     values.Add(new KeyValuePair<string, object>(name, ValueReader.ReadValue(r, type)));
                 }
-                if (!procedure.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase) || values.Count == 0)
-                    throw new NotSupportedException("Only sp_executesql is served here, not '" + procedure + "'.");
+                if (!executeSql || values.Count == 0)
+                    throw new NotSupportedException("Only sp_executesql is served here.");
 
                 Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, object> value in values.Skip(2))
@@ -283,7 +281,7 @@ namespace Stubs.SqlServer
                     rows.Add(types.Select(t => ValueReader.ReadValue(r, t)).ToArray());
                 int count = db.Insert(bulkTable, names, rows);
                 Console.WriteLine("bulk: " + count + " rows into " + bulkTable);
-                reply.DoneToken(TokenWriter.Done, TokenWriter.DoneCount, count);
+                reply.DoneToken(TokenWriter.Done, TokenWriter.DoneCount, count, false);
             }
             catch (Exception e)
             {

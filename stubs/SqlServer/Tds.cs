@@ -93,10 +93,7 @@ namespace Stubs.SqlServer
         public int Length;
         public bool Plp;
 
-        public const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F, NVarChar = 0xE7,
-            VarChar = 0xA7, NChar = 0xEF, Char = 0xAF, VarBinary = 0xA5, Binary = 0xAD,
-            Int1 = 0x30, Bit = 0x32, Int2 = 0x34, Int4 = 0x38, Int8 = 0x7F, Real = 0x3B, Flt8 = 0x3E,
-            DateTime = 0x3D, Text = 0x23, NText = 0x63, Image = 0x22;
+        public const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F, NVarChar = 0xE7, VarBinary = 0xA5;
 
         /// <summary>The TDS type for values of a .NET type, as results carry them.</summary>
         public static TdsType For(Type type, int longest)
@@ -206,11 +203,12 @@ namespace Stubs.SqlServer
             });
         }
 
-        public void DoneToken(byte token, ushort status, long rows)
+        /// <summary>The end of a statement; SqlClient takes row counts only of a non-SELECT.</summary>
+        public void DoneToken(byte token, ushort status, long rows, bool select = true)
         {
             w.Write(token);
             w.Write(status);
-            w.Write((ushort)0xC1);
+            w.Write(select ? (ushort)0xC1 : (ushort)0xC3);
             w.Write(rows);
         }
 
@@ -341,20 +339,12 @@ namespace Stubs.SqlServer
                 case TdsType.DateTimeN:
                     type.Length = r.ReadByte();
                     break;
-                case TdsType.Int1: case TdsType.Bit: type.Length = 1; break;
-                case TdsType.Int2: type.Length = 2; break;
-                case TdsType.Int4: case TdsType.Real: type.Length = 4; break;
-                case TdsType.Int8: case TdsType.Flt8: case TdsType.DateTime: type.Length = 8; break;
                 case TdsType.NVarChar:
-                case TdsType.VarChar:
-                case TdsType.NChar:
-                case TdsType.Char:
                     type.Length = r.ReadUInt16();
                     r.ReadBytes(5);
                     type.Plp = type.Length == 0xFFFF;
                     break;
                 case TdsType.VarBinary:
-                case TdsType.Binary:
                     type.Length = r.ReadUInt16();
                     type.Plp = type.Length == 0xFFFF;
                     break;
@@ -366,27 +356,24 @@ namespace Stubs.SqlServer
 
         public static object ReadValue(BinaryReader r, TdsType type)
         {
-            int length;
-            switch (type.Type)
+            if (type.Type != TdsType.NVarChar && type.Type != TdsType.VarBinary)
             {
-                case TdsType.IntN:
-                case TdsType.BitN:
-                case TdsType.FltN:
-                case TdsType.DateTimeN:
-                    length = r.ReadByte();
-                    if (length == 0)
-                        return null;
-                    return Fixed(r, type.Type, length);
-                case TdsType.Int1: case TdsType.Bit: case TdsType.Int2: case TdsType.Int4:
-                case TdsType.Real: case TdsType.Int8: case TdsType.Flt8: case TdsType.DateTime:
-                    return Fixed(r, type.Type, type.Length);
+                int length = r.ReadByte();
+                if (length == 0)
+                    return null;
+                switch (type.Type)
+                {
+                    case TdsType.BitN: return r.ReadByte() != 0;
+                    case TdsType.FltN: return length == 4 ? (object)r.ReadSingle() : r.ReadDouble();
+                    case TdsType.DateTimeN: return TokenWriter.ReadDateTime(r.ReadInt32(), r.ReadUInt32());
+                    default: return length == 8 ? (object)r.ReadInt64() : length == 4 ? (object)r.ReadInt32() : length == 2 ? (object)r.ReadInt16() : r.ReadByte();
+                }
             }
 
             byte[] bytes;
             if (type.Plp)
             {
-                ulong total = r.ReadUInt64();
-                if (total == ulong.MaxValue)
+                if (r.ReadUInt64() == ulong.MaxValue)
                     return null;
                 MemoryStream data = new MemoryStream();
                 for (uint chunk = r.ReadUInt32(); chunk != 0; chunk = r.ReadUInt32())
@@ -395,47 +382,12 @@ namespace Stubs.SqlServer
             }
             else
             {
-                length = r.ReadUInt16();
+                int length = r.ReadUInt16();
                 if (length == 0xFFFF)
                     return null;
                 bytes = r.ReadBytes(length);
             }
-            if (type.Type == TdsType.NVarChar || type.Type == TdsType.NChar)
-                return Encoding.Unicode.GetString(bytes);
-            if (type.Type == TdsType.VarChar || type.Type == TdsType.Char)
-                return Encoding.Default.GetString(bytes);
-            return bytes;
-        }
-
-        static object Fixed(BinaryReader r, byte type, int length)
-        {
-            switch (type)
-            {
-                case TdsType.BitN:
-                case TdsType.Bit:
-                    return r.ReadByte() != 0;
-                case TdsType.FltN:
-                case TdsType.Real:
-                case TdsType.Flt8:
-                    return length == 4 ? (object)r.ReadSingle() : r.ReadDouble();
-                case TdsType.DateTimeN:
-                case TdsType.DateTime:
-                    if (length == 4)
-                    {
-                        ushort days = r.ReadUInt16();
-                        return new System.DateTime(1900, 1, 1).AddDays(days).AddMinutes(r.ReadUInt16());
-                    }
-                    int d = r.ReadInt32();
-                    return TokenWriter.ReadDateTime(d, r.ReadUInt32());
-                default:
-                    switch (length)
-                    {
-                        case 1: return r.ReadByte();
-                        case 2: return r.ReadInt16();
-                        case 4: return r.ReadInt32();
-                        default: return r.ReadInt64();
-                    }
-            }
+            return type.Type == TdsType.NVarChar ? (object)Encoding.Unicode.GetString(bytes) : bytes;
         }
     }
 }

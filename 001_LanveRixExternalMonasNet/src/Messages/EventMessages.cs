@@ -48,10 +48,9 @@ namespace LanveRix.External.MonasNet.Messages
     }
 
     /// <summary>
-    /// Takes an event (the driver's navigator event id) away from a driver.
+    /// A request about one driver and one event.
     /// </summary>
-    [RPCID(1021)]
-    public class UnassignEvent : RPCMessage
+    public abstract class DriverEventRequest : RPCMessage
     {
         public int DriverID;
         public int EventID;
@@ -67,6 +66,14 @@ namespace LanveRix.External.MonasNet.Messages
             DriverID = r.ReadInt32();
             EventID = r.ReadInt32();
         }
+    }
+
+    /// <summary>
+    /// Takes an event (the driver's navigator event id) away from a driver.
+    /// </summary>
+    [RPCID(1021)]
+    public class UnassignEvent : DriverEventRequest
+    {
     }
 
     /// <summary>
@@ -108,22 +115,8 @@ namespace LanveRix.External.MonasNet.Messages
     /// Asks to store the driver's last position as the coordinates of the Monas event's object.
     /// </summary>
     [RPCID(1023)]
-    public class SetObjectCoordinates : RPCMessage
+    public class SetObjectCoordinates : DriverEventRequest
     {
-        public int DriverID;
-        public int EventID;
-
-        public override void WriteData(RPCWriter w)
-        {
-            w.Write(DriverID);
-            w.Write(EventID);
-        }
-
-        public override void ReadData(RPCReader r)
-        {
-            DriverID = r.ReadInt32();
-            EventID = r.ReadInt32();
-        }
     }
 
     public enum SetObjectCoordinateResult
