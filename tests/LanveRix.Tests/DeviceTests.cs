@@ -121,6 +121,7 @@ namespace LanveRix.Tests
             using (RpcClient dispatcher = Assigned(device, 10))
             {
                 host.MonasClear();
+                device.Send(new RPCCrewActivity(CrewActivity.Finished));
                 device.Send(new RPCCrewActivity(CrewActivity.Started));
                 Assert.StartsWith("1;6;0;0;0;0;1;", host.MonasExpect("1;6;"));
                 Assert.Equal(CrewActivity.Started, device.Expect<RPCCrewActivity>(a => a.Activity != CrewActivity.Received).Activity);
