@@ -90,6 +90,7 @@ namespace LanveRix.Tests
                 Assert.Equal(56.9512, changed.Location.Latitude);
                 Assert.True(HostFixture.Until(() => Convert.ToInt64(host.Scalar("SELECT COUNT(*) FROM davp_archive.dbo.[NavigatorDriverGPS]")) == before + 2));
                 Assert.Equal(30f, host.Scalar("SELECT [Speed] FROM davp_archive.dbo.[NavigatorDriverGPS] WHERE [Latitude] = 56.9512"));
+                Assert.Equal(before + 2, Convert.ToInt64(host.Scalar("SELECT COUNT(DISTINCT [Id]) FROM davp_archive.dbo.[NavigatorDriverGPS]")));
                 Assert.Equal(true, host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"));
 
                 device.Send(new RPCGPS(new Location(56.952, 24.1) { Quality = SignalQuality.GSM }));
