@@ -134,11 +134,6 @@ namespace Stubs.SqlServer
             return data.ToArray();
         }
 
-        public BinaryWriter Raw
-        {
-            get { return w; }
-        }
-
         public void BVarChar(string s)
         {
             w.Write((byte)s.Length);
