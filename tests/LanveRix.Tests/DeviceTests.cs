@@ -48,6 +48,16 @@ namespace LanveRix.Tests
                 dispatcher.Expect<RPCDriverStateChanged>();
             }
         }
+
+        [Fact]
+        public void ALoginThatTakesOverItsSessionKeepsTheDriverOn()
+        {
+            using (RpcClient replaced = host.Device("takeover-1"))
+            using (RpcClient device = host.Device("takeover-1"))
+            {
+                Assert.Equal(true, host.Scalar("SELECT [GSM] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"));
+            }
+        }
     
         [Fact]
         public void AWrongPasswordIsIgnoredAndAnEmptyLoginLogsOff()

@@ -104,6 +104,7 @@ namespace LanveRix.Host
                         {
                             if (!c.Equals(k))
                             {
+                                if (k != null && k.Login == msg.Login) { k.Login = ""; }
                                 if (k != null) { serv.DisconnectSync(k); }
                                 serv.Sessions[msg.Session] = c;
                                 c.Session = msg.Session;
