@@ -270,7 +270,7 @@ namespace Stubs.SqlServer
 
         /// <summary>
         /// Splits a batch into statements: at ';' and at a line that starts with a statement
-        /// word, outside parentheses and strings.
+        /// word, outside parentheses and strings; a '--' comment outside a string is dropped.
         /// </summary>
         static IEnumerable<string> Split(string batch)
         {
@@ -287,8 +287,11 @@ namespace Stubs.SqlServer
                     yield return sofar;
                     current.Clear();
                 }
-                foreach (char c in line)
+                for (int i = 0; i < line.Length; i++)
                 {
+                    char c = line[i];
+                    if (!inString && c == '-' && i + 1 < line.Length && line[i + 1] == '-')
+                        break;
                     if (c == '\'')
                         inString = !inString;
                     else if (!inString && c == '(')
