@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -35,6 +36,7 @@ namespace LanveRix.Tests
 
         public HostFixture()
         {
+            Until(() => Bindable(DevicePort) && Bindable(DispatcherPort), 120000);
             sql = Stub("SqlServerStub.exe", "\"" + data + "\" \"" + Path.Combine(Dir, "data", "seed.sql") + "\"", null);
             monas = Stub("MonasStub.exe", "", MonasLines);
             Console.SetIn(console);
@@ -77,6 +79,26 @@ namespace LanveRix.Tests
                     throw new XunitException(exe + " did not start: " + errors);
             }
             return process;
+        }
+
+        /// <summary>
+        /// Whether the port can be bound as the host binds it (ExclusiveAddressUse): a run that
+        /// just ended leaves it in TIME_WAIT for up to a minute.
+        /// </summary>
+        static bool Bindable(int port)
+        {
+            try
+            {
+                using (Socket probe = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ExclusiveAddressUse = true })
+                {
+                    probe.Bind(new IPEndPoint(IPAddress.Any, port));
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         static bool Listening(int port)
