@@ -42,8 +42,8 @@ namespace Tasker
             {
                 byte[] utf8URL = new byte[ALen];
                 Marshal.Copy(AURL, utf8URL, 0, ALen);
-                // Bytes are decoded with the system default code page, not UTF-8.
-                LAURL = Encoding.Default.GetString(utf8URL);
+                // Callers hand over UTF-8 bytes, whatever the system's code page.
+                LAURL = Encoding.UTF8.GetString(utf8URL);
             }
             catch
             {
@@ -63,7 +63,7 @@ namespace Tasker
             {
                 byte[] utf8URL = new byte[ALen];
                 Marshal.Copy(AAPI, utf8URL, 0, ALen);
-                LAAPI = Encoding.Default.GetString(utf8URL);
+                LAAPI = Encoding.UTF8.GetString(utf8URL);
             }
             catch
             {
@@ -82,7 +82,7 @@ namespace Tasker
             {
                 byte[] utf8URL = new byte[ALen];
                 Marshal.Copy(AData, utf8URL, 0, ALen);
-                LAJSON = Encoding.Default.GetString(utf8URL);
+                LAJSON = Encoding.UTF8.GetString(utf8URL);
             }
             catch
             {

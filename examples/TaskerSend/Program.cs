@@ -23,7 +23,7 @@ namespace Examples
 
         static void Native(string text, Action<IntPtr, int> use)
         {
-            byte[] bytes = Encoding.Default.GetBytes(text);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
             IntPtr memory = Marshal.AllocHGlobal(bytes.Length);
             try
             {

@@ -137,7 +137,7 @@ namespace LanveRix.Tests
 
         static int Native(string text, Func<IntPtr, int, int> use)
         {
-            byte[] bytes = Encoding.Default.GetBytes(text);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
             IntPtr memory = Marshal.AllocHGlobal(bytes.Length);
             try
             {
