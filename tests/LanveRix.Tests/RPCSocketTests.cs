@@ -50,6 +50,7 @@ namespace LanveRix.Tests
                 using (TcpClient client = new TcpClient())
                 {
                     client.Connect((IPEndPoint)listener.LocalEndPoint);
+                    Assert.Equal("127.0.0.1", new LanveRix.Host.Connection(client.Client).GetRemoteIP());
                     NetworkStream stream = client.GetStream();
 
                     byte[] two = Frame(sent[0]).Concat(Frame(sent[1])).ToArray();

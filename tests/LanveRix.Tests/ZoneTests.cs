@@ -153,6 +153,36 @@ namespace LanveRix.Tests
             }
         }
 
+        [Fact]
+        public void MotionNamesADriverAddedAloneAndStopsWithTheManager()
+        {
+            List<string> moved = new List<string>();
+            ZoneManager zones = new ZoneManager { MotionStartEnabled = true, MovementStartDistance = 100 };
+            zones.OnDriverMotionStart += driver => { lock (moved) moved.Add(driver); };
+            zones.AddDriver("d");
+            zones.HandleGPS("d", 57.0, 25.0);
+            zones.SetDriverAcquired("d", 57.5, 25.0);
+            zones.HandleGPS("d", 57.01, 25.0);
+            Assert.True(HostFixture.Until(() => { lock (moved) return moved.Count == 1; }, 3000));
+            Assert.Equal("d", moved[0]);
+
+            zones.Dispose();
+            zones.SetDriverReleased("d");
+            zones.SetDriverAcquired("d", 57.5, 25.0);
+            zones.HandleGPS("d", 57.02, 25.0);
+            Assert.False(HostFixture.Until(() => { lock (moved) return moved.Count > 1; }, 2500));
+        }
+
+        [Fact]
+        public void ZonesAndTheirPointsEqualTheirCopies()
+        {
+            DriverZone zone = new DriverZone(5, true, "Depot", 4);
+            DriverZonePoint point = new DriverZonePoint(1, 5, 57.0, 25.0, 2);
+            Assert.Contains(zone.Copy(), new HashSet<DriverZone> { zone });
+            Assert.Contains(point.Copy(), new HashSet<DriverZonePoint> { point });
+            Assert.NotEqual(zone, new DriverZone(5, false, "Depot", 4));
+        }
+
         static Tuple<double, double> T(double lat, double lon)
         {
             return Tuple.Create(lat, lon);

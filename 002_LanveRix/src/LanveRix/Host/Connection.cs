@@ -72,7 +72,7 @@ namespace LanveRix.Host
 		
 		public string GetRemoteIP()
 		{
-			return Remote.RemoteEndPoint.ToString();
+			return ((System.Net.IPEndPoint)Remote.RemoteEndPoint).Address.ToString();
 		}
 		
 		public int GetRemotePort()

@@ -124,9 +124,12 @@ namespace LanveRix.Host
             }
             else
             {
-                if (!string.IsNullOrEmpty(c.Session) && serv.Sessions.ContainsKey(c.Session))
+                lock (serv.Sync)
                 {
-                    serv.Sessions.Remove(c.Session);
+                    if (!string.IsNullOrEmpty(c.Session) && serv.Sessions.ContainsKey(c.Session))
+                    {
+                        serv.Sessions.Remove(c.Session);
+                    }
                 }
 
                 data.Lost(c.Login, c.Session);

@@ -122,7 +122,10 @@ namespace LanveRix.Host
     void OnGotClient(Socket socket)
     {
       Connection con = new Connection(socket);
-      clients[socket] = con;
+      lock (Sync)
+      {
+        clients[socket] = con;
+      }
       this.OnGotClient(con);
     }
     void OnGotClient(Connection con)
@@ -139,10 +142,13 @@ namespace LanveRix.Host
     void OnLostClient(Socket socket)
     {
       Connection con = null;
-      if (!clients.TryGetValue(socket, out con))
-        return;
+      lock (Sync)
+      {
+        if (!clients.TryGetValue(socket, out con))
+          return;
 
-      clients.Remove(socket);
+        clients.Remove(socket);
+      }
 
       this.OnLostClient(con);
     }
@@ -171,7 +177,10 @@ namespace LanveRix.Host
       // once per connection, even when the checker, Send and Dispose all report it.
       if (success)
       {
-        clients.Remove(con.Remote);
+        lock (Sync)
+        {
+          clients.Remove(con.Remote);
+        }
         try
         {
           con.Remote.Close();
@@ -185,8 +194,11 @@ namespace LanveRix.Host
     void OnGotMessage(Socket socket, RPCMessage msg)
     {
       Connection con = null;
-      if (!clients.TryGetValue(socket, out con))
-        return;
+      lock (Sync)
+      {
+        if (!clients.TryGetValue(socket, out con))
+          return;
+      }
 
       this.OnGotMessage(con, msg);
     }

@@ -125,7 +125,15 @@ namespace LanveRix.Host.ZoneModule
             if (!(obj is DriverZone))
                 return false;
 
-            return base.Equals(obj);
+            return this == (DriverZone)obj;
+        }
+
+        /// <summary>
+        /// Equal zones share an ID, so the ID serves as their hash.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return ID;
         }
 
         #endregion

@@ -141,7 +141,15 @@ namespace LanveRix.Host.ZoneModule
             if (!(obj is DriverZonePoint))
                 return false;
 
-            return base.Equals(obj);
+            return this == (DriverZonePoint)obj;
+        }
+
+        /// <summary>
+        /// Equal points share an ID, so the ID serves as their hash.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return ID;
         }
 
         #endregion

@@ -86,6 +86,7 @@ namespace LanveRix.Host.ZoneModule
 
         public void Dispose()
         {
+            FTimeoutChecker.Dispose();
         }
 
         /// <summary>
@@ -97,7 +98,7 @@ namespace LanveRix.Host.ZoneModule
             {
                 if (FDrivers.ContainsKey(ALogin))
                     return;
-                FDrivers.Add(ALogin, new ZoneDriver());
+                FDrivers.Add(ALogin, new ZoneDriver(ALogin));
             }
         }
 
