@@ -111,6 +111,7 @@ namespace LanveRix.External.MonasNet
                         }
                         catch (Exception)
                         { }
+                        C.Key.Close();
                     }
                     FManagers.Clear();
                 }
@@ -261,11 +262,15 @@ namespace LanveRix.External.MonasNet
                 return;
             }
 
-            if (!FManagers.ContainsKey(AClient))
-                return;
+            ManagerUser U;
+            lock (FCS)
+            {
+                if (!FManagers.TryGetValue(AClient, out U))
+                    return;
+            }
 
             if (OnMessageReceived != null)
-                OnMessageReceived(FManagers[AClient], AMessage);
+                OnMessageReceived(U, AMessage);
         }
 
         void GotUserID(Socket AClient, RPCUserID AMessage)
@@ -320,13 +325,16 @@ namespace LanveRix.External.MonasNet
 
         public bool TakeOwnershipOver(int ADriverID, ManagerUser AUser)
         {
-            foreach (KeyValuePair<Socket, ManagerUser> U in FManagers)
+            lock (FCS)
             {
-                if (U.Value.UserID != AUser.UserID && U.Value.HasOwnershipOver(ADriverID))
-                    return false;
+                foreach (KeyValuePair<Socket, ManagerUser> U in FManagers)
+                {
+                    if (U.Value.UserID != AUser.UserID && U.Value.HasOwnershipOver(ADriverID))
+                        return false;
+                }
+                AUser.SetOwnerOf(ADriverID);
+                return true;
             }
-            AUser.SetOwnerOf(ADriverID);
-            return true;
         }
 
         public bool FindOwnership(int ADriverID, out ManagerUser AUser)
@@ -364,7 +372,7 @@ namespace LanveRix.External.MonasNet
                         {
                             return _i.Message is StateTimeout ? ((_i.Message as StateTimeout).DriverID == _m.DriverID && (_i.Message as StateTimeout).StateID == _m.StateID) : false;
                         });
-                        if (_q.Message != null)
+                        if (_q != null)
                         {
                             _q.Message = AMessage;
                             e = false;
@@ -424,7 +432,8 @@ namespace LanveRix.External.MonasNet
                             SendToOwner(item.Message as CommonMessage);
                             break;
                         case MessageOperation.SendTo:
-                            if (item.User != null)
+                            // A client that has left counts as sent, so its item leaves the queue.
+                            if (item.User != null && FManagers.ContainsKey(item.User.Connection))
                                 Send(item.Message, item.User);
                             else
                                 FSendingStatus = NetworkStatus.Success;

@@ -406,11 +406,12 @@ namespace LanveRix.External.MonasNet
             int DefaultReactionTime = 0;
             lock (FCS)
             {
+                SqlDataReader LResult = null;
                 try
                 {
                     SqlCommand LQuery = new SqlCommand(Globals.Query_GetEntity, FMSConnection);
                     LQuery.Parameters.AddWithValue("DriverName", AName);
-                    SqlDataReader LResult = LQuery.ExecuteReader();
+                    LResult = LQuery.ExecuteReader();
                     if (LResult.Read())
                     {
                         Int32 LId = LResult.IsDBNull(LResult.GetOrdinal("id")) ? 0 : Convert.ToInt32(LResult["id"]);
@@ -452,6 +453,8 @@ namespace LanveRix.External.MonasNet
                 }
                 catch (Exception)
                 {
+                    // A failed read closes its reader too, so none is left open on the shared connection.
+                    if (LResult != null) LResult.Close();
                 }
             }
             // The moving time is looked up after the lock is released, since GetStateTime takes

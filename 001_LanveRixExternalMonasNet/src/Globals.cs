@@ -144,17 +144,16 @@ SELECT
     NZP.[latitude],
     NZP.[longitude]
 FROM davp.dbo.[NavigatorZonePoints] NZP
-    LEFT JOIN davp.dbo.[NavigatorZoneRelations] NZR ON NZR.[zoneid] = NZP.[zoneid]
-WHERE NZR.[id] IS NOT NULL
+WHERE NZP.[zoneid] IN (SELECT [zoneid] FROM davp.dbo.[NavigatorZoneRelations])
 ORDER BY NZP.[position]";
 
         /// <summary>
-        /// TOP 1 has no ORDER BY, so which stored GPS row is returned is not fixed.
+        /// Both columns come from the driver's newest stored GPS row, the one with the highest Id.
         /// </summary>
         public static readonly string Query_GetLastDriverPositions = @"
 SELECT ND.[Name],
-(SELECT TOP 1 [Latitude] FROM davp_archive.dbo.[NavigatorDriverGPS] WHERE [DriverId] = ND.[id]) AS 'Latitude',
-(SELECT TOP 1 [Longitude] FROM davp_archive.dbo.[NavigatorDriverGPS] WHERE [DriverId] = ND.[id]) AS 'Longitude'
+(SELECT TOP 1 [Latitude] FROM davp_archive.dbo.[NavigatorDriverGPS] WHERE [DriverId] = ND.[id] ORDER BY [Id] DESC) AS 'Latitude',
+(SELECT TOP 1 [Longitude] FROM davp_archive.dbo.[NavigatorDriverGPS] WHERE [DriverId] = ND.[id] ORDER BY [Id] DESC) AS 'Longitude'
  FROM davp.dbo.[NavigatorDrivers] ND";
 
         /// <summary>
@@ -190,10 +189,9 @@ SELECT [id], [text], [position] FROM davp.dbo.[NavigatorNotes] ORDER BY [positio
         public static readonly string Query_CancelEvent = @"DELETE FROM davp.dbo.[NavigatorEvents] WHERE [id] = @EventID";
 
         /// <summary>
-        /// The join does not tie DE to NE, so the result is not limited to the event's own Monas
-        /// event.
+        /// The Monas event of the navigator event, if it still exists.
         /// </summary>
         public static readonly string Query_GetMonasEventId = @"SELECT DE.[id] FROM davp.dbo.events DE
-JOIN davp.dbo.NavigatorEvents NE ON NE.[id] = @EventID";
+JOIN davp.dbo.NavigatorEvents NE ON NE.[MonasEventId] = DE.[id] AND NE.[id] = @EventID";
     }
 }

@@ -169,6 +169,7 @@ namespace LanveRix.External.MonasNet
 		/// </summary>	
 		public bool Connect()
 		{
+			bool LConnected;
 			lock (FCS)
 			{
 				// Disconnect and Stop clear FActive, so pending reconnect threads stop here
@@ -192,6 +193,8 @@ namespace LanveRix.External.MonasNet
 						Send(FSendOnConnect);
 					Thread.Sleep(500);
 
+					// A message cut short by an earlier link is not continued on this one.
+					FCache.Clear();
 					FConnection.BeginReceive(FBuffer, 0, FBuffer.Length, SocketFlags.None,
 						new AsyncCallback(OnReceived), FConnection);
 					// Type id 3 is the same id that HandleMessages reads as a driver count
@@ -206,16 +209,18 @@ namespace LanveRix.External.MonasNet
 					// delegates instead.
 				}
 
+				// A failed send may already have torn the socket down.
+				LConnected = FConnection != null && FConnection.Connected;
 			}
 
 			// Runs after the lock is released. Both events fire only when the connect succeeded,
 			// not after a swallowed failure.
-			if (OnConnected != null && FConnection.Connected) 
+			if (OnConnected != null && LConnected) 
 				OnConnected();
-			if (OnConnectionStateChanged != null && FConnection.Connected) 
-				OnConnectionStateChanged(FConnection.Connected);
+			if (OnConnectionStateChanged != null && LConnected) 
+				OnConnectionStateChanged(LConnected);
 
-			return FConnection.Connected;
+			return LConnected;
 		}
 
 		private void OnReceived(IAsyncResult result)
@@ -269,10 +274,10 @@ namespace LanveRix.External.MonasNet
 		{
 			string LCache = FCache.ToString();
 			// Each message ends with '.', and its fields are separated by ';'. For example,
-			// "0;.3;5." splits into "0;", "3;5" and a trailing "", which is skipped.
+			// "0;.3;5." splits into "0;", "3;5" and a trailing "", the start of the next message.
 			string[] LMessages = LCache.Split('.');
 
-			for (int I = 0; I < LMessages.Length; ++I)
+			for (int I = 0; I < LMessages.Length - 1; ++I)
 			{
 				if (string.IsNullOrWhiteSpace(LMessages[I])) continue;
 
@@ -309,8 +314,9 @@ namespace LanveRix.External.MonasNet
 				}
 			}
 
-			// The whole cache is cleared after every pass, including any text after the last '.'.
+			// Text after the last '.' is the start of a message still arriving, so it stays.
 			FCache.Clear();
+			FCache.Append(LMessages[LMessages.Length - 1].TrimStart());
 		}
 
 		/// <summary>
@@ -336,7 +342,7 @@ namespace LanveRix.External.MonasNet
 						{ }
 					}
 
-					if (FConnection != null && FConnection.Connected)
+					if (FConnection != null)
 					{
 						FConnection.Shutdown(SocketShutdown.Both);
 						FConnection.Close();
@@ -346,6 +352,7 @@ namespace LanveRix.External.MonasNet
 				}
 				catch
 				{
+					if (FConnection != null) FConnection.Close();
 					FConnection = null;
 				}
 			}
@@ -374,6 +381,7 @@ namespace LanveRix.External.MonasNet
 				}
 				catch
 				{
+					if (FConnection != null) FConnection.Close();
 					FConnection = null;
 				}
 			}

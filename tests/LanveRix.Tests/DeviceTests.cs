@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using External.MonasNet.Messages;
 using LanveRix.Data;
+using LanveRix.External.MonasNet;
 using LanveRix.External.MonasNet.Messages;
 using LanveRix.Messages;
 using LanveRix.Messages.Data;
@@ -102,6 +103,17 @@ namespace LanveRix.Tests
                 Assert.Equal(30f, host.Scalar("SELECT [Speed] FROM davp_archive.dbo.[NavigatorDriverGPS] WHERE [Latitude] = 56.9512"));
                 Assert.Equal(before + 2, Convert.ToInt64(host.Scalar("SELECT COUNT(DISTINCT [Id]) FROM davp_archive.dbo.[NavigatorDriverGPS]")));
                 Assert.Equal(true, host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"));
+
+                // The zones start from the newest archived fix.
+                DatabaseManager db = new DatabaseManager();
+                db.SetServer("127.0.0.1,1433");
+                db.SetUsername("navigator");
+                db.SetPassword("navigator");
+                db.ApplySettings();
+                db.Connect();
+                Dictionary<string, Tuple<double, double>> positions = new Dictionary<string, Tuple<double, double>>();
+                db.GetLastDriverPositions(positions);
+                Assert.Equal(56.951, positions["driver1"].Item1);
 
                 device.Send(new RPCGPS(new Location(56.952, 24.1) { Quality = SignalQuality.GSM }));
                 Assert.True(HostFixture.Until(() => false.Equals(host.Scalar("SELECT [GPS] FROM davp.dbo.[NavigatorDrivers] WHERE [id] = 1"))));

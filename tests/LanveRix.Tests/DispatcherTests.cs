@@ -277,12 +277,11 @@ namespace LanveRix.Tests
                 HostFixture.Assign(a, 2);
                 try
                 {
-                    // The given SQL finds a Monas event for any navigator event while the events
-                    // table has rows, so removing event 2 alone cancels nothing.
+                    // Only the queued event whose Monas event is gone is cancelled.
                     host.Scalar("DELETE FROM davp.dbo.[events] WHERE [id] = 2");
                     a.Send(new CheckHealth());
-                    System.Threading.Thread.Sleep(1500);
-                    Assert.Equal(2L, Convert.ToInt64(host.Scalar("SELECT COUNT(*) FROM davp.dbo.[NavigatorEvents]")));
+                    Assert.True(HostFixture.Until(() => Convert.ToInt64(host.Scalar("SELECT COUNT(*) FROM davp.dbo.[NavigatorEvents]")) == 1));
+                    Assert.Equal(1, host.Scalar("SELECT [MonasEventId] FROM davp.dbo.[NavigatorEvents]"));
 
                     host.Scalar("DELETE FROM davp.dbo.[events]");
                     a.Send(new CheckHealth());

@@ -1,4 +1,8 @@
+using System.Net.Sockets;
+using External.MonasNet.Messages;
 using LanveRix.External.MonasNet;
+using LanveRix.External.MonasNet.Messages;
+using LanveRix.RPC.PowerMessages;
 using Xunit;
 
 namespace LanveRix.Tests
@@ -37,6 +41,34 @@ namespace LanveRix.Tests
             Assert.Equal(new[] { "", "12", "0", "4" }, new[] { driver.Object, driver.Receiver, driver.ObjectNumber, driver.Subgroup });
             driver.Object = "1-2";
             Assert.Equal(new[] { "", "0" }, new[] { driver.Object, driver.Line });
+        }
+
+        [Fact]
+        public void TheDispatcherQueueKeepsTheNewestTimeoutAndDropsWhatALeftClientCannotGet()
+        {
+            ClientManager manager = new ClientManager();
+            try
+            {
+                // With nobody to tell, the first timeout waits and the second takes its place.
+                manager.QueueMessage(new StateTimeout(6, "Lunch", "first", "driver1", 1), 0, null, MessageOperation.SendToOwner, MessageImportanceLevel.Medium);
+                manager.QueueMessage(new StateTimeout(6, "Lunch", "second", "driver1", 1), 0, null, MessageOperation.SendToOwner, MessageImportanceLevel.Medium);
+                using (Socket left = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    // A reply to a dispatcher that has left can't be sent and holds back nothing.
+                    manager.QueueMessage(new ManagerPing(), 7, new ManagerUser(7, left), MessageOperation.SendTo, MessageImportanceLevel.High);
+                    manager.Start(22002);
+                    using (RpcClient dispatcher = new RpcClient(22002))
+                    {
+                        dispatcher.Expect<RPCUserID>();
+                        Assert.Equal("second", dispatcher.Expect<StateTimeout>().StateText);
+                    }
+                }
+            }
+            finally
+            {
+                manager.Active = false;
+                manager.Stop();
+            }
         }
     }
 }

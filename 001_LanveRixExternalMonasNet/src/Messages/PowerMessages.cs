@@ -44,7 +44,7 @@ namespace LanveRix.RPC.PowerMessages
         Fail
     }
 
-    public struct MessageQueueItem
+    public class MessageQueueItem
     {
         public RPCMessage Message;
         public LanveRix.External.MonasNet.Messages.MessageOperation Operation;
