@@ -269,7 +269,7 @@ namespace LanveRix.Tests
         }
 
         [Fact]
-        public void CheckHealthCancelsWhatTheGivenSqlFindsGone()
+        public void CheckHealthCancelsEventsWhoseMonasEventIsGone()
         {
             using (RpcClient a = host.Dispatcher(32))
             {
