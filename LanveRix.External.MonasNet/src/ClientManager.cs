@@ -209,7 +209,7 @@ namespace LanveRix.External.MonasNet
 
         void SendAllExcept(RPCMessage AMessage, int AUserID)
         {
-            List<Socket> rip = new List<Socket>();
+            List<Socket> failed = new List<Socket>();
             lock (FCS)
             {
                 foreach (KeyValuePair<Socket, ManagerUser> C in FManagers)                
@@ -225,11 +225,11 @@ namespace LanveRix.External.MonasNet
                     }
                     catch
                     {
-                        rip.Add(C.Key);
+                        failed.Add(C.Key);
                     }
             }
-            if (rip.Count > 0)
-                foreach (System.Net.Sockets.Socket S in rip)
+            if (failed.Count > 0)
+                foreach (System.Net.Sockets.Socket S in failed)
                     ClientDisconnected(S);
         }
 
@@ -238,12 +238,12 @@ namespace LanveRix.External.MonasNet
             if (AMessage == null)
                 return;
 
-            ManagerUser au;
-            if (FindOwnership(AMessage.DriverID, out au))
+            ManagerUser owner;
+            if (FindOwnership(AMessage.DriverID, out owner))
             {
                 lock(FCS)
                 {
-                    Send(AMessage, au);
+                    Send(AMessage, owner);
                 }
             }
             else
@@ -364,21 +364,21 @@ namespace LanveRix.External.MonasNet
                 }
                 else if (AImportance == MessageImportanceLevel.Medium)
                 {
-                    bool e = true;
+                    bool enqueue = true;
                     if (AMessage is StateTimeout)
                     { 
-                        StateTimeout _m = AMessage as StateTimeout;
-                        MessageQueueItem _q = FMediumImportanceQueue.FirstOrDefault(delegate(MessageQueueItem _i)
+                        StateTimeout timeout = AMessage as StateTimeout;
+                        MessageQueueItem queued = FMediumImportanceQueue.FirstOrDefault(delegate(MessageQueueItem queuedItem)
                         {
-                            return _i.Message is StateTimeout ? ((_i.Message as StateTimeout).DriverID == _m.DriverID && (_i.Message as StateTimeout).StateID == _m.StateID) : false;
+                            return queuedItem.Message is StateTimeout ? ((queuedItem.Message as StateTimeout).DriverID == timeout.DriverID && (queuedItem.Message as StateTimeout).StateID == timeout.StateID) : false;
                         });
-                        if (_q != null)
+                        if (queued != null)
                         {
-                            _q.Message = AMessage;
-                            e = false;
+                            queued.Message = AMessage;
+                            enqueue = false;
                         }
                     }
-                    if (e)
+                    if (enqueue)
                         FMediumImportanceQueue.Enqueue(new MessageQueueItem { Message = AMessage, Operation = AOperation, UserID = AUserID, User = AUser });
                 }
                 else if (AImportance == MessageImportanceLevel.High)

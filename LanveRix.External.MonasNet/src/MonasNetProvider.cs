@@ -117,35 +117,35 @@
                 return;
             int driverID = 0;
             string driverName = string.Empty;
-            Location loc2 = new Location(0.0, 0.0);
+            Location position = new Location(0.0, 0.0);
             lock (FCriticalSection)
             {
                 Login login = new Login(ALogin);
                 if (!this.IsDriverCorrect(login))
                     return;
-                Driver DriverByName = this.GetDriver(login.Name);
-                if (DriverByName == null)
+                Driver driver = this.GetDriver(login.Name);
+                if (driver == null)
                     return;
-                DriverByName.CurrentPosition = loc.Copy();
-                this.AddGPS(DriverByName);
-                driverID = DriverByName.ID;
-                driverName = DriverByName.Name;
-                loc2 = loc.Copy();
-                bool flag2 = loc.Quality == SignalQuality.GSM_GPS;
-                if (DriverByName.GPSON != flag2)
+                driver.CurrentPosition = loc.Copy();
+                this.AddGPS(driver);
+                driverID = driver.ID;
+                driverName = driver.Name;
+                position = loc.Copy();
+                bool hasGpsFix = loc.Quality == SignalQuality.GSM_GPS;
+                if (driver.GPSON != hasGpsFix)
                 {
-                    DriverByName.GPSON = flag2;
-                    this.FDBManager.SetDriverGpsState(DriverByName.ID, DriverByName.GPSON);
+                    driver.GPSON = hasGpsFix;
+                    this.FDBManager.SetDriverGpsState(driver.ID, driver.GPSON);
                 }
             }
 
-            this.FClientManager.QueueMessage(new DriverGPSChanged(driverID, driverName, loc2), 0, null, MessageOperation.SendToAll, MessageImportanceLevel.Low);
+            this.FClientManager.QueueMessage(new DriverGPSChanged(driverID, driverName, position), 0, null, MessageOperation.SendToAll, MessageImportanceLevel.Low);
 
 			if (this.OnGPSData != null)
             {
-                if (loc2.Longitude != 0 && loc2.Latitude != 0)
+                if (position.Longitude != 0 && position.Latitude != 0)
                 {
-                    this.OnGPSData(driverName, loc2.Latitude, loc2.Longitude);
+                    this.OnGPSData(driverName, position.Latitude, position.Longitude);
                 }
             }
         }
@@ -174,7 +174,7 @@
         public State GetState(string ALogin, string AUID)
         {
             State state = null;
-            int NewState = 1;
+            int stateID = 1;
             int driverID = 0;
             lock (FCriticalSection)
             {
@@ -190,22 +190,22 @@
                 }
                 if (this.FStates.Count == 0)
                     return new State(1, "* Idle *", TimeSpan.Zero, new Colour(0, 0xff, 0));
-                Driver DriverByName = this.GetDriver(login.Name);
-                driverID = DriverByName.ID;
-                NewState = DriverByName.State;
+                Driver driver = this.GetDriver(login.Name);
+                driverID = driver.ID;
+                stateID = driver.State;
                 // Workflow states 2 to 5 and unknown state IDs are reported to the device as idle
                 // (state 1). The workflow is shown as CrewActivity instead.
-                if (!this.FStates.ContainsKey(NewState) || ((NewState <= 5) && (NewState >= 2)))
+                if (!this.FStates.ContainsKey(stateID) || ((stateID <= 5) && (stateID >= 2)))
                     state = this.FStates[1].State;
                 if (state == null)
-                    state = this.FStates[NewState].State;
+                    state = this.FStates[stateID].State;
             }
 
             // For idle or free states, any outstanding state request for this driver is cancelled
             // on the dispatcher clients.
-            if ((NewState > 5) || (NewState == 1))
+            if ((stateID > 5) || (stateID == 1))
             {
-                CancelStateRequest message = new CancelStateRequest(NewState, "", "", "", driverID);
+                CancelStateRequest message = new CancelStateRequest(stateID, "", "", "", driverID);
                 this.FClientManager.QueueMessage(message, 0, null, MessageOperation.SendToAll, MessageImportanceLevel.Medium);
             }
 
@@ -418,8 +418,7 @@
                 return false;
             if (!driverByName.Active)
                 return false;
-            bool flag = driverByName.IsPasswordCorrect(ALogin.Password);
-            return flag;
+            return driverByName.IsPasswordCorrect(ALogin.Password);
         }
 
         public void Start()
@@ -547,7 +546,7 @@
         /// </summary>
         private void HandleSetObjectCoordinates(ManagerUser AClient, SetObjectCoordinates AMessage)
         {
-            Location tempLoc = null;
+            Location position = null;
             SetObjectCoordinatesResponse response = null;
             try
             {
@@ -562,10 +561,10 @@
                     // Copies the last known position while holding the lock. A 0,0 position is
                     // treated as having no GPS fix.
                     if (d.CurrentPosition != null)
-                        tempLoc = new Location(d.CurrentPosition.Latitude, d.CurrentPosition.Longitude);
+                        position = new Location(d.CurrentPosition.Latitude, d.CurrentPosition.Longitude);
                     else
-                        tempLoc = new Location(0, 0);
-                    if (tempLoc.Latitude == 0 && tempLoc.Longitude == 0)
+                        position = new Location(0, 0);
+                    if (position.Latitude == 0 && position.Longitude == 0)
                     {
                         response = new SetObjectCoordinatesResponse(0, 0, String.Empty, SetObjectCoordinateResult.GpsZero);
                         return;
@@ -583,13 +582,13 @@
                 }
 
                 getObjectResult = false;
-                FDBManager.SetObjectCoordinates(objId, tempLoc.Latitude, tempLoc.Longitude, out getObjectResult);
+                FDBManager.SetObjectCoordinates(objId, position.Latitude, position.Longitude, out getObjectResult);
                 if (!getObjectResult)
                 {
                     response = new SetObjectCoordinatesResponse(0, 0, String.Empty, SetObjectCoordinateResult.FailedToSaveCoordinates);
                     return;
                 }
-                response = new SetObjectCoordinatesResponse(tempLoc.Latitude, tempLoc.Longitude, objectNumber, SetObjectCoordinateResult.Success);
+                response = new SetObjectCoordinatesResponse(position.Latitude, position.Longitude, objectNumber, SetObjectCoordinateResult.Success);
             }
             finally
             {
@@ -688,8 +687,8 @@
                     // Received step (state 2) below counts as a real state change.
                     this.HandleDriverStateChange(AClient, new RPCDriverStateChanged(ADriver, 1, d.Name));
                     int newEventID = 0;
-                    int losser = 0;
-                    this.FDBManager.GetIdOfTheFirstQueueEvent(d.ID, out newEventID, out losser);
+                    int monasID = 0;
+                    this.FDBManager.GetIdOfTheFirstQueueEvent(d.ID, out newEventID, out monasID);
                     
                     // This sleep runs while FCriticalSection is held, so every other call into the
                     // provider is blocked for the whole second.
@@ -697,13 +696,13 @@
                     // give the GPS time to throw away anything it was working on at the time
                     
                     this.FDBManager.AssignNewEventID(d.ID, newEventID);
-                    string ALogin = d.Name + ";" + d.Password;
+                    string login = d.Name + ";" + d.Password;
                     Entity eventFromDB = this.FDBManager.GetDriverEvent(d.Name);
                     if (eventFromDB != null)
                     {
                         d.MonasEventId = eventFromDB.EventDbId;
                         this.HandleDriverStateChange(AClient, new RPCDriverStateChanged(ADriver, 2, d.Name));
-                        this.DoNewEntity(ALogin, d.UID, eventFromDB);
+                        this.DoNewEntity(login, d.UID, eventFromDB);
                     }
                     else
                     {
@@ -776,14 +775,14 @@
             if (AMessage.DriverName.Equals(string.Empty))
                 return;
             bool driverFinished = false;
-            string ALogin = string.Empty;
-            string AUID = string.Empty;
+            string login = string.Empty;
+            string uid = string.Empty;
             lock (FCriticalSection)
             {
                 if (!this.FDriversByName.ContainsKey(AMessage.DriverName))
                     return;
                 Driver driver = this.GetDriver(AMessage.DriverName);
-                AUID = driver.UID;
+                uid = driver.UID;
                 CrewActivity driverState = (CrewActivity)(byte)(AMessage.StateID - 1);
                 if (AClient != null)
                 {
@@ -813,7 +812,7 @@
                 else
                     GenerateDriverNoteForEvent(AMessage.DriverID, AMessage.DriverName, AMessage.StateID, driver.MonasEventId, AClient == null ? 0 : AClient.UserID);
                 driver.State = AMessage.StateID;
-                ALogin = driver.Name + ";" + driver.Password;
+                login = driver.Name + ";" + driver.Password;
                 this.RemoveTimeout(driver.ID);
                 this.FDBManager.SaveDriverState(AMessage.DriverID, AMessage.StateID);
                 // Going back to idle ends the event, so this client's ownership of the driver is
@@ -829,18 +828,18 @@
             }
             this.FClientManager.QueueMessage(new RPCDriverStateChanged(), 0, null, MessageOperation.SendToAll, MessageImportanceLevel.Low);
             if (driverFinished)
-                DoNewEntity(ALogin, AUID, null);
+                DoNewEntity(login, uid, null);
             // Free states (above 5) are shown to the device as a state with NoAction. Workflow
             // states are shown as activity plus idle.
             if (AMessage.StateID > 5)
             {
-                DoNewActivity(ALogin, AUID, CrewActivity.NoAction);
-                DoNewState(ALogin, AUID, FStates[AMessage.StateID].State);
+                DoNewActivity(login, uid, CrewActivity.NoAction);
+                DoNewState(login, uid, FStates[AMessage.StateID].State);
             }
             else
             {
-                DoNewActivity(ALogin, AUID, (CrewActivity)(byte)(AMessage.StateID - 1));
-                DoNewState(ALogin, AUID, FStates[1].State);
+                DoNewActivity(login, uid, (CrewActivity)(byte)(AMessage.StateID - 1));
+                DoNewState(login, uid, FStates[1].State);
             }
         }
 
@@ -866,18 +865,18 @@
                 this.FDBManager.FinishEvent(AMessage.DriverID);
                 this.HandleDriverStateChange(null, new RPCDriverStateChanged(AMessage.DriverID, 1, AMessage.DriverName));
                 int newEventID = 0;
-                int losser = 0;
-                this.FDBManager.GetIdOfTheFirstQueueEvent(driver.ID, out newEventID, out losser);
+                int monasID = 0;
+                this.FDBManager.GetIdOfTheFirstQueueEvent(driver.ID, out newEventID, out monasID);
                 // This sleep runs outside the lock, unlike the one in UnassignEvent.
                 Thread.Sleep(1000); // this delay is required here to give the GPS time to throw away anything it was working on at the time
                 this.FDBManager.AssignNewEventID(driver.ID, newEventID);
-                string ALogin = driver.Name + ";" + driver.Password;
+                string login = driver.Name + ";" + driver.Password;
                 Entity ev = this.FDBManager.GetDriverEvent(driver.Name);
                 if (ev != null)
                 {
                     driver.MonasEventId = ev.EventDbId;
                     this.HandleDriverStateChange(null, new RPCDriverStateChanged(AMessage.DriverID, 2, AMessage.DriverName));
-                    this.DoNewEntity(ALogin, driver.UID, ev);
+                    this.DoNewEntity(login, driver.UID, ev);
                 }
                 else
                     driver.MonasEventId = 0;
@@ -981,18 +980,18 @@
             List<DateTime> emptykeys = new List<DateTime>();
             foreach (var pair in FStateTimeouts)
             {
-                var lists = pair.Value;
+                var driverIDs = pair.Value;
                 // The loop runs backwards, so RemoveAt does not shift the entries that are still
                 // to be checked.
-                for (int i = lists.Count - 1; i > -1; i--)
+                for (int i = driverIDs.Count - 1; i > -1; i--)
                 {
-                    if (!FDriversByID.ContainsKey(lists[i]))
-                        lists.RemoveAt(i);
+                    if (!FDriversByID.ContainsKey(driverIDs[i]))
+                        driverIDs.RemoveAt(i);
                     else
-                        if (this.FDriversByID[lists[i]].State == 1)
-                            lists.RemoveAt(i);
+                        if (this.FDriversByID[driverIDs[i]].State == 1)
+                            driverIDs.RemoveAt(i);
                 }
-                if (lists.Count == 0)
+                if (driverIDs.Count == 0)
                     emptykeys.Add(pair.Key);
             }
             foreach (DateTime emptyKey in emptykeys)
@@ -1062,15 +1061,15 @@
 
             // If ActualStateTime is DateTime.MinValue, TotalSeconds is huge but still fits in a
             // long, and the modulo keeps the offset below driverStateTime.
-            TimeSpan tstp = DateTime.Now - d.ActualStateTime;
-            long tsts = (Convert.ToInt64(tstp.TotalSeconds) % driverStateTime);
-            DateTime dt = DateTime.Now.AddSeconds(driverStateTime - tsts);
+            TimeSpan sinceStateTime = DateTime.Now - d.ActualStateTime;
+            long secondsIntoPeriod = (Convert.ToInt64(sinceStateTime.TotalSeconds) % driverStateTime);
+            DateTime dueTime = DateTime.Now.AddSeconds(driverStateTime - secondsIntoPeriod);
 
             // Timeouts are keyed by their exact due time, so drivers that fall due at the same
             // instant share one list. A driver already in that list is not added twice.
-            if (FStateTimeouts.ContainsKey(dt))
+            if (FStateTimeouts.ContainsKey(dueTime))
             {
-                var list = FStateTimeouts[dt];
+                var list = FStateTimeouts[dueTime];
                 if (list.Contains(ADriverID))
                     return;
                 list.Add(ADriverID);
@@ -1079,7 +1078,7 @@
             {
                 List<int> driverIDlist = new List<int>();
                 driverIDlist.Add(ADriverID);
-                FStateTimeouts.Add(dt, driverIDlist);
+                FStateTimeouts.Add(dueTime, driverIDlist);
             }
         }
 
@@ -1393,7 +1392,7 @@
             }
             if (taken)
             {
-                EventAddedToQueue_note(aDriverName, AMessage.DriverId, (int)AMessage.MonasEventId, aUserID);
+                EventAddedToQueue_Note(aDriverName, AMessage.DriverId, (int)AMessage.MonasEventId, aUserID);
             }
         }
 
@@ -1673,8 +1672,8 @@
         {
             Driver d = GetDriver(ADriverName);
             if (d == null) return;
-            string ALogin = d.Name + ";" + d.Password;
-            this.SetCrewActivity(ALogin, d.UID, CrewActivity.Finished, DateTime.Now, DateTime.Now, 0);
+            string login = d.Name + ";" + d.Password;
+            this.SetCrewActivity(login, d.UID, CrewActivity.Finished, DateTime.Now, DateTime.Now, 0);
 
             if (this.FMonasConnection == null) return;
             if (d.MonasEventId == 0) return;
@@ -1706,7 +1705,7 @@
             switch (AStateID)
             {
                 case 2:
-                    this.DriverReceivedEvent_note(ADriver, ADriverID, AMonasEvent, AUserID);
+                    this.DriverReceivedEvent_Note(ADriver, ADriverID, AMonasEvent, AUserID);
                     break;
                 case 3:
                     this.DriverAcceptedEvent_Note(ADriver, ADriverID, AMonasEvent);
@@ -1726,7 +1725,7 @@
             switch (AStateID)
             {
                 case 4:
-                    this.UserRejectedFinish_note(ADriver, ADriverID, AMonasEvent, AUserID);
+                    this.UserRejectedFinish_Note(ADriver, ADriverID, AMonasEvent, AUserID);
                     break;
             }
         }
@@ -1746,12 +1745,12 @@
             string message = string.Format("1;8;0;0;0;0;{0};{1};{2}.", ADriverID, Common.Common.ToHex(ADriver), AMonasEvent);
             this.FMonasConnection.Send(message);
         }
-        private void DriverReceivedEvent_note(string ADriver, int ADriverID, int AMonasEvent, int AUserID)
+        private void DriverReceivedEvent_Note(string ADriver, int ADriverID, int AMonasEvent, int AUserID)
         {
             string message = string.Format("1;9;{3};0;0;0;{0};{1};{2}.", ADriverID, Common.Common.ToHex(ADriver), AMonasEvent, AUserID);
             this.FMonasConnection.Send(message);
         }
-        private void UserRejectedFinish_note(string ADriver, int ADriverID, int AMonasEvent, int AUserID)
+        private void UserRejectedFinish_Note(string ADriver, int ADriverID, int AMonasEvent, int AUserID)
         {
             string message = string.Format("1;10;{3};0;0;0;{0};{1};{2}.", ADriverID, Common.Common.ToHex(ADriver), AMonasEvent, AUserID);
             this.FMonasConnection.Send(message);
@@ -1759,24 +1758,24 @@
         private void HandleEventNoteGeneration(GenerateEventNote AMessage)
         {
             if (FMonasConnection == null) return;
-            string driver = string.Empty;
+            string driverName = string.Empty;
             lock (FCriticalSection)
             {
                 Driver d = GetDriver(AMessage.DriverId);
                 if (d != null)
-                    driver = d.Name;
+                    driverName = d.Name;
             }
             string message = string.Empty;
             switch (AMessage.Type)
             {
                 case GenerateEventNote.NoteType.CrewComment:
-                    message = string.Format("1;11;{3};0;0;0;{0};{1};{2}.", AMessage.DriverId, Common.Common.ToHex(driver), AMessage.MonasEventId, AMessage.MonasUserId);
+                    message = string.Format("1;11;{3};0;0;0;{0};{1};{2}.", AMessage.DriverId, Common.Common.ToHex(driverName), AMessage.MonasEventId, AMessage.MonasUserId);
                     break;
                 case GenerateEventNote.NoteType.CrewPause:
-                    message = string.Format("1;12;{3};0;0;0;{0};{1};{2}.", AMessage.DriverId, Common.Common.ToHex(driver), AMessage.MonasEventId, AMessage.MonasUserId);
+                    message = string.Format("1;12;{3};0;0;0;{0};{1};{2}.", AMessage.DriverId, Common.Common.ToHex(driverName), AMessage.MonasEventId, AMessage.MonasUserId);
                     break;
                 case GenerateEventNote.NoteType.DispatcherComment:
-                    message = string.Format("1;13;{3};0;0;0;{0};{1};{2}.", AMessage.DriverId, Common.Common.ToHex(driver), AMessage.MonasEventId, AMessage.MonasUserId);
+                    message = string.Format("1;13;{3};0;0;0;{0};{1};{2}.", AMessage.DriverId, Common.Common.ToHex(driverName), AMessage.MonasEventId, AMessage.MonasUserId);
                     break;
                 default:
                     return;
@@ -1784,7 +1783,7 @@
             FMonasConnection.Send(message);
         }
 
-        private void EventAddedToQueue_note(string ADriver, int ADriverID, int AMonasEvent, int AUserID)
+        private void EventAddedToQueue_Note(string ADriver, int ADriverID, int AMonasEvent, int AUserID)
         {
             string message = string.Format("1;14;{3};0;0;0;{0};{1};{2}.", ADriverID, Common.Common.ToHex(ADriver), AMonasEvent, AUserID);
             FMonasConnection.Send(message);
