@@ -20,7 +20,7 @@ namespace LanveRix.External.MonasNet
 	/// </summary>
 	public class MonasConnection : IDisposable
 	{
-		#region Consructor
+		#region Constructor
 
 		/// <summary>
 		/// Creates a new Monas Connection (Attributes can be avoided if Connect is not used) 
@@ -386,7 +386,7 @@ namespace LanveRix.External.MonasNet
 				}
 			}
 
-			// Pass the dissappointing news...
+			// Pass the disappointing news...
 			if (OnDisconnected != null) OnDisconnected();
 			// Reconnect() only starts a thread while both FReconnect and FActive are true, so an
 			// explicit Disconnect ends the cycle.

@@ -61,9 +61,9 @@ namespace Tasker
             string LAAPI = string.Empty;
             try
             {
-                byte[] utf8URL = new byte[ALen];
-                Marshal.Copy(AAPI, utf8URL, 0, ALen);
-                LAAPI = Encoding.UTF8.GetString(utf8URL);
+                byte[] utf8API = new byte[ALen];
+                Marshal.Copy(AAPI, utf8API, 0, ALen);
+                LAAPI = Encoding.UTF8.GetString(utf8API);
             }
             catch
             {
@@ -80,9 +80,9 @@ namespace Tasker
             string LAJSON = string.Empty;
             try
             {
-                byte[] utf8URL = new byte[ALen];
-                Marshal.Copy(AData, utf8URL, 0, ALen);
-                LAJSON = Encoding.UTF8.GetString(utf8URL);
+                byte[] utf8JSON = new byte[ALen];
+                Marshal.Copy(AData, utf8JSON, 0, ALen);
+                LAJSON = Encoding.UTF8.GetString(utf8JSON);
             }
             catch
             {

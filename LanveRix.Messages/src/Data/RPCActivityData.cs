@@ -33,12 +33,12 @@ namespace LanveRix.Messages.Data
 
         public override void ReadData(RPCReader r)
         {
-            for (int i = r.ReadInt32(), _ = 0; _ < i; _++)
+            for (int count = r.ReadInt32(), i = 0; i < count; i++)
             {
-                var k = (CrewActivity)r.ReadByte();
-                var v = new Colour();
-                v.ReadData(r);
-                this.Colours[k] = v;
+                var activity = (CrewActivity)r.ReadByte();
+                var colour = new Colour();
+                colour.ReadData(r);
+                this.Colours[activity] = colour;
             }
         }
     }

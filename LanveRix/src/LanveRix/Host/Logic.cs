@@ -99,13 +99,13 @@ namespace LanveRix.Host
                 {
                     lock (serv.Sync)
                     {
-                        Connection k;
-                        if (serv.Sessions.TryGetValue(msg.Session, out k))
+                        Connection previous;
+                        if (serv.Sessions.TryGetValue(msg.Session, out previous))
                         {
-                            if (!c.Equals(k))
+                            if (!c.Equals(previous))
                             {
-                                if (k != null && k.Login == msg.Login) { k.Login = ""; }
-                                if (k != null) { serv.DisconnectSync(k); }
+                                if (previous != null && previous.Login == msg.Login) { previous.Login = ""; }
+                                if (previous != null) { serv.DisconnectSync(previous); }
                                 serv.Sessions[msg.Session] = c;
                                 c.Session = msg.Session;
                                 c.Login = msg.Login;
@@ -199,19 +199,19 @@ namespace LanveRix.Host
         void GotEntityImageRequestAsync(Connection c, Entity obj, RPCEntityImageRequest msg)
         {
             IEnumerable<Picture> pics = data.GetEntityImages(obj);
-            IEnumerable<Picture> filterd = pics.Where(n => n.ID == msg.ID || msg.ID == 0);
-            List<Picture> images = filterd.ToList();
-            foreach (Picture id in images)
+            IEnumerable<Picture> requested = pics.Where(n => n.ID == msg.ID || msg.ID == 0);
+            List<Picture> images = requested.ToList();
+            foreach (Picture picture in images)
             {
                 byte[] image = null;
                 bool istrans = false;
                 if (msg.Width == msg.Height)
                 {
-                    image = GetScaledImage(id.Data, msg.Height, msg.Height);
+                    image = GetScaledImage(picture.Data, msg.Height, msg.Height);
                 }
                 else
                 {
-                    image = GetScaledImage(id.Data, msg.Width, msg.Height);
+                    image = GetScaledImage(picture.Data, msg.Width, msg.Height);
                     istrans = true;
                 }
 
@@ -221,7 +221,7 @@ namespace LanveRix.Host
                     if (i + len > image.Length) { len = image.Length - i; }
                     byte[] data = new byte[len];
                     Array.Copy(image, i, data, 0, len);
-                    RPCImageStream str = new RPCImageStream(id.ID, i, image.Length, istrans, data);
+                    RPCImageStream str = new RPCImageStream(picture.ID, i, image.Length, istrans, data);
                     if (!object.Equals(c.ActiveEntity, obj)) { return; }
                     if (!serv.Send(c, str)) { return; }
                     Thread.Sleep(10);
@@ -334,15 +334,15 @@ namespace LanveRix.Host
                         {
                             g.FillRectangle(System.Drawing.Brushes.Black, 0, 0, newwidth, newheight);
                             int width = b.Width;
-                            int heigth = b.Height;
+                            int height = b.Height;
 
                             float widthRatio = (float)newwidth / (float)width;
-                            float heigthRatio = (float)newheight / (float)heigth;
+                            float heightRatio = (float)newheight / (float)height;
 
-                            float ratio = Math.Min(widthRatio, heigthRatio);
+                            float ratio = Math.Min(widthRatio, heightRatio);
 
                             float newWidth = width * ratio;
-                            float newHeight = heigth * ratio;
+                            float newHeight = height * ratio;
 
                             float newLeft = (newwidth - newWidth) / 2;
                             float newTop = (newheight - newHeight) / 2;

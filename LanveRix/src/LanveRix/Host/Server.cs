@@ -52,7 +52,7 @@ namespace LanveRix.Host
       // The checker is started and then suspended at once, so no pings go out until EnablePinging
       // resumes it.
       checker = new Thread(Check);
-      checker.Name = "Connection Cherker";
+      checker.Name = "Connection Checker";
       checker.IsBackground = true;
       checker.Priority = ThreadPriority.Lowest;
       checker.Start();

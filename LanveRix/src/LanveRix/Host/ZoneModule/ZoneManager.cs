@@ -182,8 +182,8 @@ namespace LanveRix.Host.ZoneModule
                 {
                     // The default KeyValuePair has a null key, which is how "no driver owns this
                     // zone" is detected.
-                    var LDriverName = FDrivers.FirstOrDefault(ds => ds.Value.Zones.ContainsKey(LPolygon.Key));
-                    if (LDriverName.Key != null)
+                    var LOwner = FDrivers.FirstOrDefault(ds => ds.Value.Zones.ContainsKey(LPolygon.Key));
+                    if (LOwner.Key != null)
                     {
                         FZonePoints.Add(LPolygon.Key, LPolygon.Value);
                     }
@@ -353,9 +353,9 @@ namespace LanveRix.Host.ZoneModule
             {
                 if (ANewStates.ContainsKey(LZone.Key) && ANewStates[LZone.Key] != LZone.Value.DriverInsideZone)
                 {
-                    var LTmp = LZone.Value;
-                    LTmp.DriverInsideZone = ANewStates[LZone.Key];
-                    LTmp.StateTime = DateTime.Now;
+                    var LZoneState = LZone.Value;
+                    LZoneState.DriverInsideZone = ANewStates[LZone.Key];
+                    LZoneState.StateTime = DateTime.Now;
                 }
             }
 
