@@ -671,14 +671,12 @@ namespace LanveRix.External.MonasNet
                             if (LReader.HasRows)
                             {
                                 Int32 LDefaultReactionTime = 0;
-                                Int32 LReactionTime = 0;
                                 while (LReader.Read())
                                 {
                                     // A NULL isDefault counts the same as "No".
                                     if (Convert.IsDBNull(LReader["isDefault"]) || LReader["isDefault"].ToString().Equals("No"))
                                     {
-                                        LReactionTime = Convert.ToInt32(LReader["reactionTime"]);
-                                        return LReactionTime * 60;
+                                        return Convert.ToInt32(LReader["reactionTime"]) * 60;
                                     }
                                     if (!Convert.IsDBNull(LReader["isDefault"]) && LReader["isDefault"].ToString().Equals("Yes"))
                                         LDefaultReactionTime = Convert.ToInt32(LReader["reactionTime"]);
@@ -935,7 +933,7 @@ namespace LanveRix.External.MonasNet
                         else
                             LQuery.Parameters.AddWithValue("NewID", AEventID);
                         LQuery.Parameters.AddWithValue("NavigatorDriver", ADriverID);
-                        Int32 LChangedCount = LQuery.ExecuteNonQuery();
+                        LQuery.ExecuteNonQuery();
                     }
                 }
             }
@@ -1242,7 +1240,7 @@ namespace LanveRix.External.MonasNet
                     using (SqlCommand LQuery = new SqlCommand(Globals.Query_CancelEvent, FMSConnection))
                     {
                         LQuery.Parameters.AddWithValue("EventID", ANavigatorEventId);
-                        Int32 LOwnResult = LQuery.ExecuteNonQuery();
+                        LQuery.ExecuteNonQuery();
                     }
                 }
                 catch (Exception)

@@ -61,9 +61,9 @@ namespace LanveRix.External.MonasNet
 
                 string result = FReceiverNr + "-" + FLineNr + "-" + FObjectNr;
                 if (FSubgroupNr.Equals(String.Empty))
-                    return result = result + "-0";
+                    return result + "-0";
 
-                return result = result + "-" + FSubgroupNr;
+                return result + "-" + FSubgroupNr;
             }
             set {
                 // Parts are split on '-' with leading zeros stripped, so "007-01-12-03" is stored

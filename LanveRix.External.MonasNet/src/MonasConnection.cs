@@ -196,7 +196,7 @@ namespace LanveRix.External.MonasNet
 					// A message cut short by an earlier link is not continued on this one.
 					FCache.Clear();
 					FConnection.BeginReceive(FBuffer, 0, FBuffer.Length, SocketFlags.None,
-						new AsyncCallback(OnReceived), FConnection);
+						OnReceived, FConnection);
 					// Type id 3 is the same id that HandleMessages reads as a driver count
 					// message.
 					Send("3;.");
@@ -252,7 +252,7 @@ namespace LanveRix.External.MonasNet
 
 				if (FConnection.Connected)
 					FConnection.BeginReceive(FBuffer, 0, FBuffer.Length, SocketFlags.None,
-						new AsyncCallback(OnReceived), FConnection);
+						OnReceived, FConnection);
 				else
 					Disconnected();
 

@@ -163,8 +163,7 @@
         {
             if (obj != null)
             {
-                IEnumerable<Picture> p = this.FDBManager.GetObjectImages(obj.ID);
-                foreach (Picture item in p)
+                foreach (Picture item in this.FDBManager.GetObjectImages(obj.ID))
                 {
                     yield return item;
                 }
@@ -230,8 +229,7 @@
                 if (e.ID != entity.ID)
                     return Enumerable.Empty<Person>();
 
-                IEnumerable<Person> persons = this.FDBManager.GetCorrespondingPeople(login.Name);
-                return persons;
+                return this.FDBManager.GetCorrespondingPeople(login.Name);
             }
         }
 
@@ -337,7 +335,7 @@
                 if (!(this.FStates.ContainsKey(state) && (state <= 5)))
                     return CrewActivity.NoAction;
 
-                return (CrewActivity)(byte)(driver.State - 1);
+                return (CrewActivity)(driver.State - 1);
             }
         }
 
@@ -357,7 +355,7 @@
                 Driver driver = this.GetDriver(login.Name);
                 // Maps the current state to its CrewActivity. For states above 5 the value falls
                 // outside the workflow range and never equals AState.
-                CrewActivity driverState = (CrewActivity)(byte)(driver.State - 1);
+                CrewActivity driverState = (CrewActivity)(driver.State - 1);
                 if (driverState == AState)
                     return;
                 // NoAction (back to idle) is accepted only from a free state above 5. A workflow
@@ -389,12 +387,12 @@
                 message = new RPCDriverStateChanged(driver.ID, driver.State, login.Name);
                 // New state 5 is awaiting finish, so the owning dispatcher is asked to confirm the
                 // finish.
-                if ((driver.State - 1) == 4)
+                if ((driver.State - 1) == (int)CrewActivity.WaitingForFinish)
                 {
                     confirmFinish = new RPCConfirmFinish(driver.State, FStates[driver.State].Name, FStates[driver.State].Text, driver.Name, driver.ID, false, ATag);
                     finishConfirmation = true;
                 }
-                else if ((driver.State - 1) == 0)
+                else if ((driver.State - 1) == (int)CrewActivity.NoAction)
                     this.DoNewState(ALogin, AUID, this.FStates[1].State);
             }
             this.DoNewActivity(ALogin, AUID, AState);
@@ -424,11 +422,11 @@
         public void Start()
         {
             this.FDBManager.ApplySettings();
-            this.FMonasConnection.OnSettingsUpdated += new Action(this.SettingsUpdated);
-            this.FClientManager.OnClientDisconnected += new Action<ManagerUser>(this.ManagerUserDisconnected);
-            this.FClientManager.OnMessageCancelled += new Action<RPCMessage>(this.FClientManager_OnMessageCancelled);
-            this.FMonasConnection.OnFeaturesUpdated += new Action(this.HandleDriverListChange);
-            this.FClientManager.OnClientConnected += new Action<ManagerUser>(ManagerUserConnected);
+            this.FMonasConnection.OnSettingsUpdated += this.SettingsUpdated;
+            this.FClientManager.OnClientDisconnected += this.ManagerUserDisconnected;
+            this.FClientManager.OnMessageCancelled += this.FClientManager_OnMessageCancelled;
+            this.FMonasConnection.OnFeaturesUpdated += this.HandleDriverListChange;
+            this.FClientManager.OnClientConnected += ManagerUserConnected;
             // The background threads are started even if the DB connection or version check fails.
             // In that case FActive stays false and both loops exit at once.
             bool connectionOK = this.FDBManager.Connect();
@@ -440,15 +438,15 @@
                 if (!this.FActive)
                     MessageBox.Show(Translator.Translation.TranslateText("wrongDbVersion"), Translator.Translation.TranslateText("error"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-            this.FStateWatcher = new Thread(new ThreadStart(this.StateWatcherWorker));
+            this.FStateWatcher = new Thread(this.StateWatcherWorker);
             this.FStateWatcher.Name = "StateWatcher";
             this.FStateWatcher.Start();
-            this.FGPSWriter = new Thread(new ThreadStart(this.WriteGPS));
+            this.FGPSWriter = new Thread(this.WriteGPS);
             this.FGPSWriter.Name = "GPSWriter";
             this.FGPSWriter.Start();
             this.FMonasConnection.PerformPinging = true;
             // Connects to the monitoring system on this fixed local endpoint.
-            this.FMonasConnection.Connect("127.0.0.1", (ushort)30004);
+            this.FMonasConnection.Connect("127.0.0.1", 30004);
             if (this.FActive)
             {
                 lock (FCriticalSection)
@@ -465,7 +463,7 @@
             }
             // Message handling is subscribed before the listener starts, so the first client
             // messages are not missed.
-            this.FClientManager.OnMessageReceived += new Action<ManagerUser, RPCMessage>(this.ManagerMessageReceived);
+            this.FClientManager.OnMessageReceived += this.ManagerMessageReceived;
             this.FClientManager.Start(FSettingsManager.Settings.ServerPort);
             this.FClientManager.PerformPinging = true;
         }
@@ -676,7 +674,7 @@
                 if (d == null)
                     return;
                 
-                int eventID = (int)this.FDBManager.GetCurrentDriverEventID(d.ID);
+                int eventID = this.FDBManager.GetCurrentDriverEventID(d.ID);
                 if (eventID == 0)
                     return;
                 
@@ -783,7 +781,7 @@
                     return;
                 Driver driver = this.GetDriver(AMessage.DriverName);
                 uid = driver.UID;
-                CrewActivity driverState = (CrewActivity)(byte)(AMessage.StateID - 1);
+                CrewActivity driverState = (CrewActivity)(AMessage.StateID - 1);
                 if (AClient != null)
                 {
                     // Sending an event (Received) needs ownership. If the driver is already in
@@ -817,7 +815,7 @@
                 this.FDBManager.SaveDriverState(AMessage.DriverID, AMessage.StateID);
                 // Going back to idle ends the event, so this client's ownership of the driver is
                 // released.
-                if ((AMessage.StateID - 1) == 0)
+                if ((AMessage.StateID - 1) == (int)CrewActivity.NoAction)
                 {
                     driverFinished = true;
                     if (AClient != null)
@@ -838,7 +836,7 @@
             }
             else
             {
-                DoNewActivity(login, uid, (CrewActivity)(byte)(AMessage.StateID - 1));
+                DoNewActivity(login, uid, (CrewActivity)(AMessage.StateID - 1));
                 DoNewState(login, uid, FStates[1].State);
             }
         }
@@ -950,7 +948,7 @@
 			List<string> removalKeys = new List<string>();
             foreach (KeyValuePair<string, int> driverByName in FDriversByName)
             {
-                if (!FDriversByID.ContainsKey(Convert.ToInt32(driverByName.Value)))
+                if (!FDriversByID.ContainsKey(driverByName.Value))
 				{
 					removalKeys.Add(driverByName.Key);
 					continue;
@@ -958,7 +956,7 @@
                 
                 // A renamed driver leaves a stale name key, which is dropped here and re-added
                 // below under the new name.
-                if (!FDriversByID[Convert.ToInt32(driverByName.Value)].Name.Equals(driverByName.Key))
+                if (!FDriversByID[driverByName.Value].Name.Equals(driverByName.Key))
 				{
 					removalKeys.Add(driverByName.Key);
 				}
@@ -1019,8 +1017,7 @@
 
 			if (OnActiveDriversChange != null)
 			{
-				var selectorList = new List<string>();
-				selectorList = (from d in FDriversByID
+				var selectorList = (from d in FDriversByID
 							    where d.Value.Active == true
 							    select d.Value.Name).ToList();
 
@@ -1042,7 +1039,7 @@
             if (!this.FStates.ContainsKey(driverState))
                 return;
 
-            int driverStateTime = (int)this.FStates[driverState].Time;
+            int driverStateTime = this.FStates[driverState].Time;
 
             // State IDs are CrewActivity values plus one, so this matches driver state 3. That
             // state's period comes from the current event, and FStates[3].Time is used when the
@@ -1051,7 +1048,7 @@
             {
                 driverStateTime = this.FDBManager.GetStateTime(d.ID);
                 if (driverStateTime == 0)
-                    driverStateTime = (int)this.FStates[3].Time;
+                    driverStateTime = this.FStates[3].Time;
             }
 
             // A zero period means the state has no timeout. This return also prevents the modulo
@@ -1180,7 +1177,7 @@
                 if(AMessage.StateID < 6)
                 {
                     this.DoNewState(d.Name + ";" + d.Password, d.UID, FStates[1].State);
-                    this.DoNewActivity(d.Name + ";" + d.Password, d.UID, (CrewActivity)(byte)(AMessage.StateID - 1));
+                    this.DoNewActivity(d.Name + ";" + d.Password, d.UID, (CrewActivity)(AMessage.StateID - 1));
                 }
                 else
                 {
@@ -1355,7 +1352,7 @@
                     return;
 
                 bool isDriverTaken = false;
-                bool resultOK = this.FDBManager.SetNewEvent(d.ID, (int)AMessage.MonasEventId, out isDriverTaken);
+                bool resultOK = this.FDBManager.SetNewEvent(d.ID, AMessage.MonasEventId, out isDriverTaken);
                 if (!resultOK)
                 {
                     FClientManager.QueueMessage(new AssignEvent(AMessage, AssignmentResult.Failed), AClient.UserID, AClient, MessageOperation.SendTo, MessageImportanceLevel.High);
@@ -1364,7 +1361,7 @@
 
                 if (!isDriverTaken)
                 {
-                    d.MonasEventId = (int)AMessage.MonasEventId;
+                    d.MonasEventId = AMessage.MonasEventId;
                     loginString = d.Name + ";" + d.Password;
                     eventObj = this.FDBManager.GetDriverEvent(d.Name);
                     aUID = d.UID;
@@ -1392,7 +1389,7 @@
             }
             if (taken)
             {
-                EventAddedToQueue_Note(aDriverName, AMessage.DriverId, (int)AMessage.MonasEventId, aUserID);
+                EventAddedToQueue_Note(aDriverName, AMessage.DriverId, AMessage.MonasEventId, aUserID);
             }
         }
 
@@ -1407,8 +1404,7 @@
                 sFrm.SQLPass = this.FSettingsManager.Settings.SQLPassword;
                 sFrm.ServerPort = this.FSettingsManager.Settings.ServerPort;
                 sFrm.Language = this.FSettingsManager.Settings.Language;
-                DialogResult res = sFrm.ShowDialog();
-                if (res == DialogResult.OK)
+                if (sFrm.ShowDialog() == DialogResult.OK)
                 {
                     bool portChanged = !(this.FSettingsManager.Settings.ServerPort == sFrm.ServerPort);
                     // True when the server, user name or password has changed, which triggers a
@@ -1555,7 +1551,7 @@
                 if (d.State > 5) return;
                 // Placeholders 3 to 6 put the alarm routing fields ahead of the driver ID, the
                 // hex-encoded name and the hex-encoded zone name.
-                string message = string.Format("1;3;{3};{4};{5};{6};{0};{1};{2}.", d.ID, Common.Common.ToHex(ADriverName), Common.Common.ToHex((string)AZoneName), d.Receiver, d.Line, d.ObjectNumber, d.Subgroup);
+                string message = string.Format("1;3;{3};{4};{5};{6};{0};{1};{2}.", d.ID, Common.Common.ToHex(ADriverName), Common.Common.ToHex(AZoneName), d.Receiver, d.Line, d.ObjectNumber, d.Subgroup);
                 this.FMonasConnection.Send(message);
             }
             catch (Exception)
@@ -1572,7 +1568,7 @@
                 Driver d = GetDriver(ADriverName);
                 if (d == null) return;
                 if (d.State > 5) return;
-                string message = string.Format("1;5;{3};{4};{5};{6};{0};{1};{2}.", d.ID, Common.Common.ToHex(ADriverName), Common.Common.ToHex((string)AZoneName), d.Receiver, d.Line, d.ObjectNumber, d.Subgroup);
+                string message = string.Format("1;5;{3};{4};{5};{6};{0};{1};{2}.", d.ID, Common.Common.ToHex(ADriverName), Common.Common.ToHex(AZoneName), d.Receiver, d.Line, d.ObjectNumber, d.Subgroup);
                 this.FMonasConnection.Send(message);
             }
             catch (Exception)

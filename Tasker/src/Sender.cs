@@ -103,7 +103,7 @@ namespace Tasker
                     Senders[AId].Headers["Content-Type"] = "application/json";
                     Senders[AId].Headers["Accept"] = "application/json";
                     LAJSON = EncodeNonAsciiCharacters(LAJSON);
-                    var result = LCurrent.UploadString(LCurrent.BaseAddress, LAJSON);
+                    LCurrent.UploadString(LCurrent.BaseAddress, LAJSON);
                 }
                 catch (Exception LException)
                 {

@@ -183,10 +183,7 @@ namespace LanveRix.Host
 
         void GotCrewActivity(Connection c, RPCCrewActivity msg)
         {
-            CrewActivity activity = msg.Activity;
-            string login = c.Login;
-            string session = c.Session;
-            data.SetCrewActivity(login, session, activity, DateTime.Now, DateTime.Now, msg.Tag);
+            data.SetCrewActivity(c.Login, c.Session, msg.Activity, DateTime.Now, DateTime.Now, msg.Tag);
         }
 
         void GotEntityImageRequest(Connection c, RPCEntityImageRequest msg)
@@ -198,9 +195,7 @@ namespace LanveRix.Host
 
         void GotEntityImageRequestAsync(Connection c, Entity obj, RPCEntityImageRequest msg)
         {
-            IEnumerable<Picture> pics = data.GetEntityImages(obj);
-            IEnumerable<Picture> requested = pics.Where(n => n.ID == msg.ID || msg.ID == 0);
-            List<Picture> images = requested.ToList();
+            List<Picture> images = data.GetEntityImages(obj).Where(n => n.ID == msg.ID || msg.ID == 0).ToList();
             foreach (Picture picture in images)
             {
                 byte[] image = null;
@@ -234,8 +229,7 @@ namespace LanveRix.Host
             Connection c;
             lock (serv.Sync)
             {
-                IEnumerable<Connection> ef = serv.Connections.Where(i => i.Login == login && i.Session == session);
-                c = ef.FirstOrDefault();
+                c = serv.Connections.Where(i => i.Login == login && i.Session == session).FirstOrDefault();
                 if (c == null) { return; }
                 c.ActiveState = newstate;
 
@@ -251,8 +245,7 @@ namespace LanveRix.Host
             List<Connection> cons;
             lock (serv.Sync)
             {
-                IEnumerable<Connection> ef = serv.Connections.Where(i => any || i.Login == login || i.Session == session);
-                cons = ef.ToList();
+                cons = serv.Connections.Where(i => any || i.Login == login || i.Session == session).ToList();
                 foreach (Connection c in cons)
                 {
                     RPCStates msg = new RPCStates(data.GetStates(c.Login, c.Session));
@@ -264,18 +257,15 @@ namespace LanveRix.Host
         void NewEntity(string login, string session, Entity entity)
         {
             TimeSpan stateage = data.GetStateTimeStamp(login, session, null);
-            IEnumerable<Connection> conss;
             Connection c;
             lock (serv.Sync)
             {
                 if (data == null) { return; }
-                IEnumerable<Connection> ef = serv.Connections.Where(i => i.Login == login && i.Session == session);
-                conss = ef;
-                c = conss.FirstOrDefault();
+                c = serv.Connections.Where(i => i.Login == login && i.Session == session).FirstOrDefault();
                 if (c == null) { return; }
                 c.ActiveEntity = entity;
                 if (entity != null) { c.ActiveActivity = data.GetCrewActivity(login, session); }
-                else { c.ActiveActivity = 0; }
+                else { c.ActiveActivity = CrewActivity.NoAction; }
                 c.LastActivity = DateTime.Now;
                 c.ActivePersons = data.GetPersons(login, session, entity).ToList();
                 c.ActiveImages = data.GetEntityImages(entity).ToList();
@@ -312,8 +302,7 @@ namespace LanveRix.Host
             Connection c;
             lock (serv.Sync)
             {
-                IEnumerable<Connection> ef = serv.Connections.Where(i => i.Login == login && i.Session == session);
-                c = ef.FirstOrDefault();
+                c = serv.Connections.Where(i => i.Login == login && i.Session == session).FirstOrDefault();
                 if (c == null) { return; }
                 c.ActiveActivity = activity;
 
@@ -336,8 +325,8 @@ namespace LanveRix.Host
                             int width = b.Width;
                             int height = b.Height;
 
-                            float widthRatio = (float)newwidth / (float)width;
-                            float heightRatio = (float)newheight / (float)height;
+                            float widthRatio = (float)newwidth / width;
+                            float heightRatio = (float)newheight / height;
 
                             float ratio = Math.Min(widthRatio, heightRatio);
 
@@ -394,8 +383,7 @@ namespace LanveRix.Host
             List<Connection> cons;
             lock(serv.Sync)
             {
-                IEnumerable<Connection> ef = serv.Connections.Where(i => any || i.Login == login || i.Session == session);
-                cons = ef.ToList();
+                cons = serv.Connections.Where(i => any || i.Login == login || i.Session == session).ToList();
                 foreach(Connection c in cons)
                 {
                     RPCEventNotes msg = new RPCEventNotes(data.GetEventNotes(c.Login, c.Session));
