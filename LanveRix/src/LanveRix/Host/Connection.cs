@@ -77,9 +77,7 @@ namespace LanveRix.Host
 		
 		public int GetRemotePort()
 		{
-			int result = 0;
-
-			return result;
+			return 0;
 		}
 		
 		public override string ToString()
