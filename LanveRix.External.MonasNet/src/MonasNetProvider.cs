@@ -270,9 +270,9 @@
 
         public void SetState(string ALogin, string AUID, State AState)
         {
-            bool newFromColleague = false;
+            bool idleApplied = false;
             bool sendNewState = false;
-            bool requestOrigin = false;
+            bool hasRequestedState = false;
             StateRequest stateRequest = null;
             CancelStateRequest cancelRequest = null;
             lock (FCriticalSection)
@@ -287,7 +287,7 @@
                 newState = FStates.Where(s => s.Value.State.ID == AState.ID).First();
                 // If the driver already has the requested state, the pending request is cancelled
                 // instead of raising a new one.
-                if (driver.State == newState.Value.ID) requestOrigin = true;
+                if (driver.State == newState.Value.ID) hasRequestedState = true;
                 // Driver states 2 to 5 are the event workflow, driven by CrewActivity. A driver
                 // cannot pick a free state while an event is in progress, and cannot pick a
                 // workflow state directly.
@@ -301,11 +301,11 @@
                     this.RemoveTimeout(driver.ID);
                     this.FDBManager.SaveDriverState(driver.ID, 1);
                     this.DoNewState(ALogin, AUID, this.FStates[1].State);
-                    newFromColleague = true;
+                    idleApplied = true;
                 }
                 else
                 {
-                    if (requestOrigin == false)
+                    if (hasRequestedState == false)
                     {
                         sendNewState = true;
                         stateRequest = new StateRequest(driver.State, FStates[newState.Value.ID].Name, FStates[newState.Value.ID].Text, login.Name, driver.ID, newState.Value.ID);
@@ -313,11 +313,11 @@
                     else cancelRequest = new CancelStateRequest(driver.State, string.Empty, string.Empty, driver.Name, driver.ID);
                 }
             }
-            if (newFromColleague)
+            if (idleApplied)
                 this.FClientManager.QueueMessage(new RPCDriverStateChanged(), 0, null, MessageOperation.SendToAll, MessageImportanceLevel.Low);
             if (sendNewState)
                 this.FClientManager.QueueMessage(stateRequest, 0, null, MessageOperation.SendToOwner, MessageImportanceLevel.Medium);
-            if (requestOrigin)
+            if (hasRequestedState)
                 this.FClientManager.QueueMessage(cancelRequest, 0, null, MessageOperation.SendToOwner, MessageImportanceLevel.Medium);
         }
 
